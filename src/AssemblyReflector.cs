@@ -1812,3 +1812,73 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 	}
     
 }
+
+/// <summary>
+/// What a browsed member is; combined with | (a property may be Get | Set, a member Static).
+/// </summary>
+[Flags]
+public enum MemberKind {
+	Ctor = 1,
+	Method = 2,
+	Get = 4,
+	Set = 8,
+	Event = 16,
+	Field = 32,
+	Const = 64,
+	Enum = 128,
+	Static = 256
+}
+
+public enum DetailLevel {
+	Ctor,
+	Basic,
+	Advanced
+}
+
+public enum TypeKind {
+	Interface,
+	Enum,
+	Struct,
+	Class
+}
+
+public class ManagedAssemblyInfo : MarshalByRefObject {
+	public string FileName;
+	public bool IsInGAC;
+	public string Title;
+	public string Description;
+	public string Name;
+	public string DisplayName;
+	public string Guid;
+	public bool IsPrimaryInterop;
+	public SortedList ManagedTypeInfos;
+	public ArrayList TopLevelNamespaces = new ArrayList();
+	public ArrayList Namespaces = new ArrayList();
+}
+
+public class ManagedTypeInfo : MarshalByRefObject {
+	public ManagedTypeInfo(TypeKind typeKind) {
+		TypeKind = typeKind;
+	}
+
+	public TypeKind TypeKind;
+	public string Name;
+	public IntPtr Type;
+	public ManagedClassInfo ClassInfo;
+}
+
+public class ManagedClassInfo : MarshalByRefObject {
+	public bool IsControl;
+	public string[] EventNames;
+}
+
+public class ManagedBrowseInfo : MarshalByRefObject {
+	public string Name;
+	public IntPtr MemberInfo;
+	public MemberKind MemberKind;
+}
+
+public class ManagedParameterInfo : MarshalByRefObject {
+	public string Name;
+	public bool IsOut;
+}

@@ -5,6 +5,8 @@ public class DotNetFindTextBox : TextBox
 {
     private DotNetFindControl m_findControl;
 
+    public static bool Busy;
+
     public DotNetFindControl FindControl { set { m_findControl = value; } }
 
     [return: MarshalAs(UnmanagedType.U1)]

@@ -245,3 +245,78 @@ public class InstantiateDelegateBridgeException : ApplicationException
 		: base()
 	{}
 }
+/// <summary>
+/// Holds PropertySpecs and shows them to a PropertyGrid as properties, each through a
+/// PropertySpecDescriptor; the values are read and written through OnGetValue and OnSetValue.
+/// </summary>
+public class PropertyBag : ICustomTypeDescriptor
+{
+	private ArrayList m_properties = new ArrayList();
+
+	public event PropertySpecEventHandler GetValue;
+	public event PropertySpecEventHandler SetValue;
+
+	public ArrayList Properties
+	{
+		get {return m_properties;}
+	}
+
+	protected void raise_GetValue(object sender, PropertySpecEventArgs e)
+	{
+		if (GetValue != null)
+			GetValue(sender, e);
+	}
+
+	protected void raise_SetValue(object sender, PropertySpecEventArgs e)
+	{
+		if (SetValue != null)
+			SetValue(sender, e);
+	}
+
+	public virtual void OnGetValue(PropertySpecEventArgs e)
+	{
+		raise_GetValue(this, e);
+	}
+
+	public virtual void OnSetValue(PropertySpecEventArgs e)
+	{
+		raise_SetValue(this, e);
+	}
+
+	public PropertyDescriptorCollection GetProperties(Attribute[] attributes)
+	{
+		ArrayList descriptors = new ArrayList();
+		foreach (PropertySpec spec in m_properties)
+		{
+			ArrayList attrs = new ArrayList();
+			if (spec.Description != null)
+				attrs.Add(new DescriptionAttribute(spec.Description));
+			if (spec.DefaultValue != null)
+				attrs.Add(new DefaultValueAttribute(spec.DefaultValue));
+			if (spec.EditorTypeName != null)
+				attrs.Add(new EditorAttribute(spec.EditorTypeName, typeof(UITypeEditor)));
+			if (spec.ConverterTypeName != null)
+				attrs.Add(new TypeConverterAttribute(spec.ConverterTypeName));
+			if (spec.Attributes != null)
+				attrs.AddRange(spec.Attributes);
+			descriptors.Add(new PropertySpecDescriptor(spec, this, spec.Name, (Attribute[])attrs.ToArray(typeof(Attribute))));
+		}
+		return new PropertyDescriptorCollection((PropertyDescriptor[])descriptors.ToArray(typeof(PropertyDescriptor)));
+	}
+
+	public PropertyDescriptorCollection GetProperties()
+	{
+		return GetProperties(new Attribute[0]);
+	}
+
+	public AttributeCollection GetAttributes() {return TypeDescriptor.GetAttributes(this, true);}
+	public string GetClassName() {return TypeDescriptor.GetClassName(this, true);}
+	public string GetComponentName() {return TypeDescriptor.GetComponentName(this, true);}
+	public TypeConverter GetConverter() {return TypeDescriptor.GetConverter(this, true);}
+	public EventDescriptor GetDefaultEvent() {return TypeDescriptor.GetDefaultEvent(this, true);}
+	public PropertyDescriptor GetDefaultProperty() {return null;}
+	public object GetEditor(Type editorBaseType) {return TypeDescriptor.GetEditor(this, editorBaseType, true);}
+	public EventDescriptorCollection GetEvents(Attribute[] attributes) {return TypeDescriptor.GetEvents(this, attributes, true);}
+	public EventDescriptorCollection GetEvents() {return TypeDescriptor.GetEvents(this, true);}
+	public object GetPropertyOwner(PropertyDescriptor pd) {return this;}
+}

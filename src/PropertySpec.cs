@@ -117,3 +117,13 @@ public class PropertySpec
 			get {return m_stringValue;}
 		}
 }
+
+/// <summary>
+/// How a parameter shown in the property grid passes its value.
+/// </summary>
+public enum Direction
+{
+	In,
+	Out,
+	InOut
+}

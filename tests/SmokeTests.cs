@@ -1,0 +1,6 @@
+using Xunit;
+public class SmokeTests
+{
+    [Fact]
+    public void Builds() { Assert.NotNull(new Vee2Net(null, null)); }
+}
