@@ -52,6 +52,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 		m_loadedAssemblies = new Hashtable();
 		m_loadedAssembliesByName = new Hashtable();
 		m_typeLibConverter = new TypeLibConverter();
+		m_generatedAssemblyFiles = new ArrayList();
 	}
 	
 	override public Object InitializeLifetimeService()
@@ -1548,6 +1549,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 				asm = m_typeLibConverter.ConvertTypeLibToAssembly(typeLib, asmName,
 					TypeLibImporterFlags.None, this, null, null, null, null);
 			}
+			m_generatedAssemblyFiles.Add(asmName);
 		}
 
 		
