@@ -80,7 +80,7 @@ public partial class XMLDocParser
 	/// Turns a documentation node into readable text. For the member element itself (isMember) the
 	/// summary comes first, then the parameters under one heading (written while the static
 	/// firstParam is still set), the return value and the remarks. Inside them, see and seealso give
-	/// their cref without its prefix, paramref and typeparamref their name, and para starts a new
+	/// their cref without its prefix (or their langword), paramref and typeparamref their name, and para starts a new
 	/// line; runs of whitespace become one space.
 	/// </summary>
 	private string RecursiveWalk(XPathNavigator node, XPathNavigator parent, bool isMember)
@@ -123,6 +123,8 @@ public partial class XMLDocParser
 				if (node.Name == "see" || node.Name == "seealso")
 				{
 					string cref = node.GetAttribute("cref", "");
+					if (cref.Length == 0)
+						return node.GetAttribute("langword", "");
 					return cref.Length > 1 && cref[1] == ':' ? cref.Substring(2) : cref;
 				}
 				if (node.Name == "paramref" || node.Name == "typeparamref")

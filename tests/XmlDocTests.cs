@@ -40,8 +40,16 @@ public class XmlDocFixture
 	/// <summary>Raised on change.</summary>
 	public event EventHandler Changed { add { } remove { } }
 
-	/// <summary>A nested type.</summary>
+	/// <summary>A nested type, <see langword="null"/>   never.
+	/// <para>Second
+	/// paragraph.</para></summary>
 	public class Inner { }
+
+	/// <summary>Picks one.</summary>
+	public T Pick<T>(T[] items, System.Collections.Generic.List<T> more, int other) { return default(T); }
+
+	/// <summary>Pokes.</summary>
+	public unsafe void Poke(int* p) { }
 
 	public void Undocumented() { }
 }
@@ -81,10 +89,12 @@ public class XmlDocTests
 		var cases = new Tuple<MemberInfo, string>[]
 		{
 			Tuple.Create((MemberInfo)s_t, "A documented fixture whose entries"),
-			Tuple.Create((MemberInfo)typeof(XmlDocFixture.Inner), "A nested type."),
+			Tuple.Create((MemberInfo)typeof(XmlDocFixture.Inner), "A nested type, null never."),
 			Tuple.Create((MemberInfo)s_t.GetConstructor(new[] { typeof(int) }), "Makes a fixture from seed."),
 			Tuple.Create((MemberInfo)s_t.GetMethod("Add", new[] { typeof(int), typeof(int), typeof(int) }), "Adds three."),
 			Tuple.Create((MemberInfo)s_t.GetMethod("Fill"), "Fills by reference."),
+			Tuple.Create((MemberInfo)s_t.GetMethod("Pick"), "Picks one."),
+			Tuple.Create((MemberInfo)s_t.GetMethod("Poke"), "Pokes."),
 			Tuple.Create((MemberInfo)s_t.GetProperty("Count"), "The count."),
 			Tuple.Create((MemberInfo)s_t.GetProperty("Item"), "The item at an index."),
 			Tuple.Create((MemberInfo)s_t.GetField("Field"), "A plain field."),
@@ -95,6 +105,14 @@ public class XmlDocTests
 			string text = p.Query(s_xml, c.Item1);
 			Assert.True(text != null && text.StartsWith(c.Item2), c.Item1 + ": " + text);
 		}
+	}
+
+	[Fact]
+	public void ParagraphStartsANewLine()
+	{
+		string nl = Environment.NewLine;
+		Assert.Equal("A nested type, null never." + nl + "Second paragraph.",
+			Parser().Query(s_xml, typeof(XmlDocFixture.Inner)));
 	}
 
 	[Fact]
