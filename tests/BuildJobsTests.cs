@@ -273,4 +273,135 @@ public class BuildJobsTests
         reflector.UninstallResolveEventHandler();
         Assert.Null(reflector.UnresolvedAssemblies);
     }
+
+    static ManagedBrowseInfo Browse(ArrayList members, string name, MemberKind kind)
+    {
+        foreach (ManagedBrowseInfo member in members)
+            if (member.Name == name && (member.MemberKind & kind) == kind)
+                return member;
+        return null;
+    }
+
+    [Fact]
+    public void MembersAreBrowsedAndDescribedInTheHostsWords()
+    {
+        AssemblyReflector reflector = NewVee2Net().GetAssemblyReflector();
+        ArrayList members = reflector.QueryAssemblyBrowseInfo(Handle(typeof(BuildFixtures.Gauge)));
+        Assert.Null(reflector.QueryAssemblyBrowseInfo(IntPtr.Zero));
+        ManagedBrowseInfo ctor = Browse(members, ".ctor", MemberKind.Ctor);
+        ManagedBrowseInfo set = Browse(members, "Set", MemberKind.Method);
+        ManagedBrowseInfo twice = Browse(members, "Twice", MemberKind.Method | MemberKind.Static);
+        ManagedBrowseInfo level = Browse(members, "Level", MemberKind.Get | MemberKind.Set);
+        ManagedBrowseInfo changed = Browse(members, "Changed", MemberKind.Event);
+        ManagedBrowseInfo scale = Browse(members, "Scale", MemberKind.Field);
+        Assert.NotNull(Browse(members, "Max", MemberKind.Const | MemberKind.Static));
+        Assert.Equal(MemberKind.Get, Browse(members, "Label", MemberKind.Get).MemberKind);
+        Assert.Null(Browse(members, "get_Level", MemberKind.Method));
+
+        Assert.Equal("CreateInstance(\"Vee2Net.Tests\", \"BuildFixtures.Gauge\" )", reflector.QueryMemberString(ctor.MemberInfo, ctor.MemberKind, true));
+        Assert.Equal("Int32 Set(System.Boolean on, ByRef Int32 level, ByRef Text label)", reflector.QueryMemberString(set.MemberInfo, set.MemberKind, true));
+        Assert.Equal("Set(on, ByRef level, ByRef label);", reflector.QueryMemberString(set.MemberInfo, set.MemberKind, false));
+        Assert.Equal("Level As Int32", reflector.QueryMemberString(level.MemberInfo, level.MemberKind, true));
+        Assert.Equal("Scale As Real64", reflector.QueryMemberString(scale.MemberInfo, scale.MemberKind, true));
+        Assert.Equal("Twice(x);", reflector.QueryMemberString(twice.MemberInfo, twice.MemberKind, false));
+        Assert.Equal("Int32", reflector.QueryMemberTypeString(level.MemberInfo, level.MemberKind));
+        Assert.Equal("on = asVariantBool(on);\n", reflector.AddVariantSupportFunctions(set.MemberInfo));
+        Assert.Equal("System.EventHandler", reflector.QueryMemberType(changed.MemberInfo));
+        Assert.Equal("System.Double", reflector.QueryMemberType(scale.MemberInfo));
+
+        ArrayList enumMembers = reflector.QueryAssemblyBrowseInfo(Handle(typeof(BuildFixtures.Shade)));
+        ManagedBrowseInfo green = Browse(enumMembers, "Green", MemberKind.Enum);
+        Assert.Equal("Green = 5", reflector.QueryMemberString(green.MemberInfo, green.MemberKind, true));
+
+        IntPtr hasReturn = Marshal.AllocHGlobal(1);
+        Marshal.WriteByte(hasReturn, 1);
+        ArrayList eventParameters = reflector.QueryEventParameters(changed.MemberInfo, changed.MemberKind, hasReturn);
+        Assert.Equal(new[] { "sender", "e" }, eventParameters.Cast<ManagedParameterInfo>().Select(p => p.Name));
+        Assert.Equal(0, Marshal.ReadByte(hasReturn));
+        Marshal.FreeHGlobal(hasReturn);
+
+        Assert.Equal("System.Int32", reflector.GetMemberTypeName("Vee2Net.Tests", "BuildFixtures.Gauge", "twice", true, true));
+        Assert.Equal("System.Double", reflector.GetMemberTypeName("Vee2Net.Tests", "BuildFixtures.Gauge", "Scale", false, false));
+        Assert.Null(reflector.GetMemberTypeName("Vee2Net.Tests", "BuildFixtures.Gauge", "Scale", false, true));
+        Assert.Equal(new[] { "mscorlib,System.Object", "mscorlib,System.EventArgs" }, reflector.GetEventParameters("Vee2Net.Tests", "BuildFixtures.Gauge", "Changed").Cast<string>());
+        Assert.Equal(typeof(BuildFixtures.Gauge).AssemblyQualifiedName, reflector.GetTypeNameFromTypeIntPtr(Handle(typeof(BuildFixtures.Gauge))));
+        Assert.Null(reflector.GetTypeNameFromTypeIntPtr(IntPtr.Zero));
+        Assert.Equal(typeof(BuildFixtures.Gauge).AssemblyQualifiedName, reflector.GetAssemblyQualifiedTypeName("buildfixtures.GAUGE", typeof(BuildFixtures.Gauge).Assembly.FullName));
+        Assert.True(reflector.IsDataTypeSupportedByVEE(typeof(float)));
+        Assert.False(reflector.IsDataTypeSupportedByVEE(typeof(decimal)));
+        Assert.True(reflector.IsDataTypeOrElementTypeSupportedByVEE(typeof(string[])));
+        Assert.False(reflector.IsDataTypeOrElementTypeSupportedByVEE(typeof(decimal[])));
+
+    }
+
+    [Fact]
+    public void WatchWindowReadsAndSetsPropertiesAndFields()
+    {
+        AssemblyReflector reflector = NewVee2Net().GetAssemblyReflector();
+        BuildFixtures.Gauge gauge = new BuildFixtures.Gauge(3);
+        IntPtr unk = Unk(gauge);
+        ArrayList items = reflector.GetDotNetObjectPropertiesFromNativeInterface(unk);
+        WatchWindowItemInfo root = (WatchWindowItemInfo)items[0];
+        Assert.Equal("Root", root.NodeName);
+        Assert.True(root.ReadOnly);
+        WatchWindowItemInfo label = items.Cast<WatchWindowItemInfo>().Single(i => i.NodeName == "Label");
+        Assert.Equal("gauge", label.NodeValue);
+        Assert.True(label.ReadOnly);
+        WatchWindowItemInfo broken = items.Cast<WatchWindowItemInfo>().Single(i => i.NodeName == "Broken");
+        Assert.Equal("Error: can not obtain value", broken.NodeValue);
+        WatchWindowItemInfo scale = items.Cast<WatchWindowItemInfo>().Single(i => i.NodeName == "Scale");
+        Assert.True(scale.IsField);
+        Assert.Equal("System.Double", scale.NodeType);
+        Assert.Single(reflector.GetDotNetObjectPropertiesFromNativeInterface(Unk(BuildFixtures.Shade.Red)));
+
+        Assert.Equal(1, reflector.SetValueToDotNetObject(unk, "Level", "9"));
+        Assert.Equal(9, gauge.Level);
+        Assert.Equal(5, reflector.SetValueToDotNetObject(unk, "Color", "Green"));
+        Assert.Equal(BuildFixtures.Shade.Green, gauge.Color);
+        Assert.Equal(4, reflector.SetValueToDotNetObject(unk, "Scale", "2.25"));
+        Assert.Equal(-1, reflector.SetValueToDotNetObject(unk, "Nothing", "1"));
+        object shade = BuildFixtures.Shade.Red;
+        Assert.Equal(5, reflector.SetValueToDotNetObject(Unk(shade), null, "Green"));
+        Assert.Equal(BuildFixtures.Shade.Green, shade);
+
+        Assert.Equal("9", reflector.GetValueFromDotNetObject(unk, "Level", "."));
+        Assert.Equal("2.25", reflector.GetValueFromDotNetObject(unk, "Scale", "."));
+        Assert.Equal(gauge.ToString(), reflector.GetValueFromDotNetObject(unk, "", "."));
+        Assert.Null(reflector.GetValueFromDotNetObject(unk, "Nothing", "."));
+
+        Assert.Equal(new[] { "Red", "Green" }, reflector.GetEnumNames(Unk(shade), null));
+        Assert.Equal(new[] { "Red", "Green" }, reflector.GetEnumNames(unk, "Color"));
+        Assert.Null(reflector.GetEnumNames(unk, "Level"));
+    }
+
+    [Fact]
+    public void AssemblyIsCopiedUnlessUpToDateAndRemoved()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "copy" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        string source = Path.Combine(folder, "Lib.dll");
+        string target = Path.Combine(folder, "out");
+        Directory.CreateDirectory(target);
+        File.WriteAllText(source, "one");
+        string copied = null;
+        Assert.True(Vee2NetUtils.CopyAssemblyToDirectory(target, source, false, ref copied));
+        Assert.Equal(Path.Combine(target, "Lib.dll"), copied);
+        Assert.Equal("one", File.ReadAllText(copied));
+
+        // Same time and length: up to date, not copied again.
+        File.WriteAllText(source, "two");
+        File.SetLastWriteTime(source, new DateTime(2020, 1, 1));
+        File.SetLastWriteTime(copied, new DateTime(2020, 1, 1));
+        Assert.True(Vee2NetUtils.CopyAssemblyToDirectory(target, source));
+        Assert.Equal("one", File.ReadAllText(copied));
+        File.WriteAllText(source, "three");
+        Assert.True(Vee2NetUtils.CopyAssemblyToDirectory(target, source));
+        Assert.Equal("three", File.ReadAllText(copied));
+
+        Assert.False(Vee2NetUtils.CopyAssemblyToDirectory(target, Path.Combine(folder, "Missing.dll")));
+        Vee2NetUtils.RemoveAssemblyFromDirectory(target, source);
+        Assert.False(File.Exists(copied));
+        Assert.True(File.Exists(source));
+        Directory.Delete(folder, true);
+    }
 }
