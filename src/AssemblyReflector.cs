@@ -953,6 +953,13 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 	}
 
 	/// <summary>
+	/// The host's name for a type, as the member strings write it (Int32, Real64, Text, ...).
+	/// </summary>
+	public string QueryTypeString(Type type) {
+		return GetStringForKnownType(type);
+	}
+
+	/// <summary>
 	/// Return an arraylist of ManagedParameterInfo's for the given pMemberInfo, which is assumed to be an
 	/// EventInfo.  Also, sets an out boolean that says whether there's any explicit return type
 	/// </summary>
