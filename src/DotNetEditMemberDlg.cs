@@ -70,10 +70,10 @@ public class DotNetEditMemberDlg : System.Windows.Forms.Form
 			{
 				if (propertyName.Length > 0)
 				{
-					m_type = m_type.GetProperty(propertyName).PropertyType;
+					type = type.GetProperty(propertyName).PropertyType;
 				}
 			}
-			foreach (MemberInfo memberInfo in m_type.GetMembers(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public))
+			foreach (MemberInfo memberInfo in type.GetMembers(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public))
 			{
 				if (memberInfo.ToString() == memberInfoStr)
 				{
@@ -396,6 +396,8 @@ public class DotNetEditMemberDlg : System.Windows.Forms.Form
 		bool isCtor = m_memberInfo is ConstructorInfo;
 		if (!isCtor && !m_isStatic)
 			this.AddTerminal(InstanceName, Direction.In, m_type);
+		// The type the member was found on, at the end of the prefix.
+		Type memberType = m_memberInfo.ReflectedType;
 
 		ArrayList values = new ArrayList();
 		for (int i = 0; i < m_table.Properties.Count; i++)
@@ -429,11 +431,11 @@ public class DotNetEditMemberDlg : System.Windows.Forms.Form
 
 		Type resultType = null;
 		StringBuilder sb = new StringBuilder();
-		string target = m_isStatic ? m_type.FullName.Replace('+', '.') + "." : InstanceName + "." + m_prefix;
+		string target = m_isStatic ? memberType.FullName.Replace('+', '.') + "." : InstanceName + "." + m_prefix;
 		if (isCtor)
 		{
-			resultType = m_type;
-			sb.AppendFormat("CreateInstance(\"{0}\", \"{1}\"", m_type.Assembly.GetName().Name, m_type.FullName);
+			resultType = memberType;
+			sb.AppendFormat("CreateInstance(\"{0}\", \"{1}\"", memberType.Assembly.GetName().Name, memberType.FullName);
 			foreach (string value in values)
 				sb.Append(", " + value);
 			sb.Append(")");

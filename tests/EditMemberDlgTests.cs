@@ -1,0 +1,166 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.Windows.Forms;
+using Xunit;
+
+namespace EditFixtures
+{
+    public class Calc
+    {
+        public Calc(string name, int size) { }
+        public static int Add(int a, int b) { return a + b; }
+        public bool TryParse(string s, out double value, ref int[] counts) { value = 0; return true; }
+        public int Count { get { return 0; } set { } }
+        public string this[int index] { get { return null; } }
+        public void Enable(bool on, bool fast = true) { }
+        public void Show(Image picture, string title = "T") { }
+        public Driver Sub { get { return null; } }
+    }
+
+    public class Driver
+    {
+        public void Initialize(string ResourceName, bool IdQuery, bool Reset, string OptionString) { }
+    }
+
+    /// <summary>Host object that records the help topics it is asked for.</summary>
+    public class HelpHost
+    {
+        public ArrayList Topics = new ArrayList();
+        public void ShowHelp(string helpTopic) { Topics.Add(helpTopic); }
+    }
+}
+
+public class EditMemberDlgTests
+{
+    class Result
+    {
+        public bool Ok, Nop;
+        public ArrayList Code, Names, Dirs, Types, Shapes;
+        public string Terminals()
+        {
+            string s = "";
+            for (int i = 0; i < Names.Count; i++)
+                s += Names[i] + " " + Dirs[i] + " " + Types[i] + " " + Shapes[i] + "; ";
+            return s;
+        }
+    }
+
+    static Result Show(Vee2Net vee2Net, string memberInfoStr, string button, string[] values = null, ArrayList paramStrList = null, ArrayList terminalNames = null, string prefix = "", string addrString = null, bool isSet = false, bool isStatic = false)
+    {
+        Timer timer = new Timer();
+        timer.Interval = 100;
+        timer.Tick += delegate
+        {
+            timer.Stop();
+            Form dialog = null;
+            foreach (Form f in Application.OpenForms)
+                if (f is DotNetEditMemberDlg)
+                    dialog = f;
+            foreach (Control c in All(dialog))
+            {
+                if (c is PropertyGrid && values != null)
+                    for (int i = 0; i < values.Length; i += 2)
+                        ((PropertyTable)((PropertyGrid)c).SelectedObject)[values[i]] = values[i + 1];
+            }
+            foreach (string text in button.Split(','))
+                foreach (Control c in All(dialog))
+                    if (c is Button && c.Text == text)
+                        ((Button)c).PerformClick();
+        };
+        timer.Start();
+        Result r = new Result();
+        r.Names = terminalNames;
+        r.Ok = vee2Net.ShowDotNetEditMemberDlg(typeof(EditFixtures.Calc).AssemblyQualifiedName, null, memberInfoStr, paramStrList, prefix, addrString, true, false, isSet, isStatic,
+            ref r.Nop, ref r.Code, ref r.Names, ref r.Dirs, ref r.Types, ref r.Shapes, null);
+        timer.Dispose();
+        return r;
+    }
+
+    static System.Collections.Generic.IEnumerable<Control> All(Control parent)
+    {
+        foreach (Control c in parent.Controls)
+        {
+            yield return c;
+            foreach (Control d in All(c))
+                yield return d;
+        }
+    }
+
+    static Vee2Net NewVee2Net() { return new Vee2Net(new Agilent.Vee.Vee2NetInterop.Managed2Vee(), null); }
+
+    [Fact]
+    public void StaticMethodWithOneConstantAndOneTerminal()
+    {
+        Result r = Show(NewVee2Net(), "Int32 Add(Int32, Int32)", "OK", new[] { "a", "3" }, isStatic: true);
+        Assert.True(r.Ok);
+        Assert.False(r.Nop);
+        Assert.Equal(new[] { "Result = EditFixtures.Calc.Add(3, b);" }, r.Code.ToArray());
+        Assert.Equal("b In Int32 Scalar; Result Out Int32 Scalar; ", r.Terminals());
+    }
+
+    [Theory]
+    [InlineData("Boolean TryParse(System.String, Double ByRef, Int32[] ByRef)", "", false, "Result = instance.TryParse(s, value, counts);")]
+    [InlineData("Int32 Count", "", true, "instance.Count = Count;")]
+    [InlineData("System.String Item [Int32]", "", false, "Result = instance.Item(index);")]
+    [InlineData("Void .ctor(System.String, Int32)", "", false, "Result = CreateInstance(\"Vee2Net.Tests\", \"EditFixtures.Calc\", name, size);")]
+    [InlineData("Void Initialize(System.String, Boolean, Boolean, System.String)", "Sub.", false, "instance.Sub.Initialize(\"GPIB0::22::INSTR\", asVariantBool(1), asVariantBool(0), OptionString);")]
+    public void CodeLineForms(string memberInfoStr, string prefix, bool isSet, string expected)
+    {
+        Result r = Show(NewVee2Net(), memberInfoStr, "OK", prefix: prefix, addrString: prefix.Length > 0 ? "GPIB0::22::INSTR" : null, isSet: isSet);
+        Assert.Equal(new[] { expected }, r.Code.ToArray());
+    }
+
+    [Fact]
+    public void TerminalsOfObjectOutParametersAndResult()
+    {
+        Result r = Show(NewVee2Net(), "Boolean TryParse(System.String, Double ByRef, Int32[] ByRef)", "OK");
+        Assert.Equal("instance In EditFixtures.Calc Scalar; s In Text Scalar; counts In Int32 Array; "
+            + "value Out Real64 Scalar; counts Out Int32 Array; Result Out System.Boolean Scalar; ", r.Terminals());
+        // The object of a driver's sub-object member is still the driver; a constructor has none.
+        r = Show(NewVee2Net(), "Void Initialize(System.String, Boolean, Boolean, System.String)", "OK", prefix: "Sub.", addrString: "x");
+        Assert.Equal("instance In EditFixtures.Calc Scalar; OptionString In Text Scalar; ", r.Terminals());
+        r = Show(NewVee2Net(), "Void .ctor(System.String, Int32)", "OK", new[] { "name", "\"w\"" });
+        Assert.Equal("size In Int32 Scalar; Result Out EditFixtures.Calc Scalar; ", r.Terminals());
+    }
+
+    [Fact]
+    public void VariantSupportLineOnlyForBoolTerminals()
+    {
+        Result r = Show(NewVee2Net(), "Void Enable(Boolean, Boolean)", "OK");
+        Assert.Equal(new[] { "on = asVariantBool(on);", "instance.Enable(on, asVariantBool(1));" }, r.Code.ToArray());
+        r = Show(NewVee2Net(), "Void Enable(Boolean, Boolean)", "OK", new[] { "on", "asVariantBool(0)", "fast", "fast" });
+        Assert.Equal(new[] { "fast = asVariantBool(fast);", "instance.Enable(asVariantBool(0), fast);" }, r.Code.ToArray());
+    }
+
+    [Fact]
+    public void ReopenedWithItsParamStrListAndTerminalNames()
+    {
+        Vee2Net vee2Net = NewVee2Net();
+        Result first = Show(vee2Net, "Int32 Add(Int32, Int32)", "OK", new[] { "a", "3", "b", "x" }, isStatic: true);
+        Result again = Show(vee2Net, "Int32 Add(Int32, Int32)", "OK", null, new ArrayList(new[] { "3", "x" }), first.Names, isStatic: true);
+        Assert.Equal(first.Code.ToArray(), again.Code.ToArray());
+        Assert.Equal(first.Terminals(), again.Terminals());
+        // An image keeps its file name, which goes into the code as a constant.
+        Result image = Show(vee2Net, "Void Show(System.Drawing.Image, System.String)", "OK", null, new ArrayList(new[] { "\"C:\\\\p\\\\a.png\"", "t" }));
+        Assert.Equal(new[] { "instance.Show(\"C:\\\\p\\\\a.png\", t);" }, image.Code.ToArray());
+        Assert.Equal("instance In EditFixtures.Calc Scalar; t In Text Scalar; ", image.Terminals());
+    }
+
+    [Fact]
+    public void NopHelpAndCancel()
+    {
+        EditFixtures.HelpHost host = new EditFixtures.HelpHost();
+        Vee2Net vee2Net = new Vee2Net(host, null);
+        Result nop = Show(vee2Net, "Int32 Add(Int32, Int32)", "NOP", isStatic: true);
+        Assert.True(nop.Ok);
+        Assert.True(nop.Nop);
+        Assert.Empty(nop.Code);
+        ArrayList kept = new ArrayList(new[] { "x" });
+        Result cancel = Show(vee2Net, "Int32 Add(Int32, Int32)", "Help,Cancel", terminalNames: kept, isStatic: true);
+        Assert.False(cancel.Ok);
+        Assert.Null(cancel.Code);
+        Assert.Same(kept, cancel.Names);
+        Assert.Equal(new[] { "net_operations_builder" }, host.Topics.ToArray());
+    }
+}
