@@ -145,8 +145,9 @@ public class DotNetSelectMemberDlg : System.Windows.Forms.Form
 			MemberNode root = new MemberNode(type.FullName, type, 0, "");
 			root.ImageIndex = type.IsInterface ? TypeNode.InterfaceImageIndex : type.IsEnum ? TypeNode.EnumImageIndex : type.IsValueType ? TypeNode.StructImageIndex : TypeNode.ClassImageIndex;
 			root.SelectedImageIndex = root.ImageIndex;
-			this.AddMemberNodes(root.Nodes, type, "");
+			// The root joins the tree first, so that its members are sorted as they are added.
 			m_treeView.Nodes.Add(root);
+			this.AddMemberNodes(root.Nodes, type, "");
 			root.Expand();
 
 			this.ResumeLayout(false);
