@@ -380,6 +380,24 @@ public class Vee2NetEvent : MarshalByRefObject
 
 	#endregion
 
+	//*************************************************************
+	// Name: GetNativeVariantForObject
+	// Purpose: Called by the delegate bridge to put an event argument
+	//          into a native VARIANT for the vee user function
+	// Inputs: obj - the event argument
+	//		 : pDstNativeVariant - the VARIANT to fill
+	// Output: none; values of types vee supports go as they are, any
+	//         other object as an object reference (VT_UNKNOWN)
+	//*************************************************************
+	public void GetNativeVariantForObject(object obj, IntPtr pDstNativeVariant)
+	{
+		if((obj != null) && !IsDataTypeSupportedByVEE(obj.GetType()))
+		{
+			obj = new UnknownWrapper(obj);
+		}
+		Marshal.GetNativeVariantForObject(obj, pDstNativeVariant);
+	}
+
 	#region Private data
 
 	private object m_managed2Vee;

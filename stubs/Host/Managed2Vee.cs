@@ -1,10 +1,61 @@
-// SKELETON, replaced by the values issue.
+// Stands for the host program's interop object, which the host hands to Vee2Net and which the
+// generated event bridges call back into. It only records what it is given, so that an example or
+// a test can see it, and writes each call to the console.
+using System;
+using System.Collections;
+using System.Runtime.InteropServices;
+
 namespace Agilent.Vee.Vee2NetInterop
 {
+    /// <summary>
+    /// Plain stand-in for the host's interop object.
+    /// </summary>
     public class Managed2Vee
     {
-        public void ShowHelp(string helpTopic) { }
-        public void ShowHelp(System.IntPtr hwnd, string assemblyName, string memberType, string nspace, string className, string name) { }
-        public void CallVeeUserFunction(System.IntPtr[] args, System.IntPtr idNPort, string eventName, System.IntPtr retVal, int[] isByRefs) { }
+        /// <summary>
+        /// Every call received, in order; each entry is an object[] holding the member name and
+        /// then the arguments as given (for CallVeeUserFunction the argument VARIANTs read into
+        /// objects, and their VARIANT type tags).
+        /// </summary>
+        public ArrayList Calls = new ArrayList();
+
+        /// <summary>Stands for the host showing a help topic.</summary>
+        public void ShowHelp(string helpTopic)
+        {
+            Record(new object[] { "ShowHelp", helpTopic });
+        }
+
+        /// <summary>Stands for the host showing help on a .NET member.</summary>
+        public void ShowHelp(IntPtr hwnd, string assemblyName, string memberType, string nspace, string className, string name)
+        {
+            Record(new object[] { "ShowHelp", hwnd, assemblyName, memberType, nspace, className, name });
+        }
+
+        /// <summary>
+        /// Stands for the host calling a user function for an event: reads each argument VARIANT.
+        /// </summary>
+        public void CallVeeUserFunction(IntPtr[] args, IntPtr idNPort, string eventName, IntPtr retVal, int[] isByRefs)
+        {
+            object[] values = new object[args.Length];
+            short[] variantTypes = new short[args.Length];
+            for (int i = 0; i < args.Length; i++)
+            {
+                variantTypes[i] = Marshal.ReadInt16(args[i]);
+                values[i] = Marshal.GetObjectForNativeVariant(args[i]);
+            }
+            Record(new object[] { "CallVeeUserFunction", eventName, idNPort, values, variantTypes, isByRefs });
+        }
+
+        private void Record(object[] call)
+        {
+            Calls.Add(call);
+            string[] texts = new string[call.Length - 1];
+            for (int i = 1; i < call.Length; i++)
+            {
+                object[] list = call[i] as object[];
+                texts[i - 1] = list != null ? "{" + string.Join(", ", Array.ConvertAll(list, Convert.ToString)) + "}" : Convert.ToString(call[i]);
+            }
+            Console.WriteLine("{0}({1})", call[0], string.Join(", ", texts));
+        }
     }
 }
