@@ -92,8 +92,8 @@ internal class DelegateBridgeAssemblyGenerator
 			if(cr.Errors != null)
 			if(cr.Errors.Count > 0)
 			{
-				// Warnings alone do not fail the build: the exception is set only when at least
-				// one entry is an error, but the method still returns without a compiled assembly.
+				// Warnings alone do not fail the build: the exception is set, and the method
+				// returns, only when at least one entry is an error.
 				CompilerErrorCollection errs = cr.Errors;
 				bool fatal = false;
 				StringBuilder buf = new StringBuilder("Failed to compile intermediate assembly.");
@@ -113,8 +113,8 @@ internal class DelegateBridgeAssemblyGenerator
 				if(fatal)
 				{
 					m_exception = new ApplicationException(buf.ToString());
+					return;
 				}
-				return;
 			}
 			
 			/* retrieve the generated assembly */

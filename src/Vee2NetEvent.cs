@@ -213,6 +213,7 @@ public class Vee2NetEvent : MarshalByRefObject
 		if((userFuncNames != null) && (sourceType != null) && (sourceObject != null) && (delegates != null))
 		{
 			int eventIdx = 0;
+			int delegateIdx = 0;
 			if(userFuncNames.Length > 0)
 			{
 				do
@@ -225,10 +226,9 @@ public class Vee2NetEvent : MarshalByRefObject
 					EventInfo eventInfo = sourceType.GetEvent(eventName);
 					if(eventInfo != null)
 					{
-						// delegates[eventIdx] is indexed by position in userFuncNames, but the
-						// delegates were built from the filtered event list, so the positions
-						// match only when every user function name found its event.
-						eventInfo.RemoveEventHandler(sourceObject, delegates[eventIdx]);
+						// The delegates were built from the filtered event list, so they are
+						// counted apart from the position in userFuncNames.
+						eventInfo.RemoveEventHandler(sourceObject, delegates[delegateIdx++]);
 					}
 				}while(++eventIdx < userFuncNames.Length);
 			}

@@ -52,8 +52,17 @@ namespace Agilent.Vee.Vee2NetInterop
             string[] texts = new string[call.Length - 1];
             for (int i = 1; i < call.Length; i++)
             {
-                object[] list = call[i] as object[];
-                texts[i - 1] = list != null ? "{" + string.Join(", ", Array.ConvertAll(list, Convert.ToString)) + "}" : Convert.ToString(call[i]);
+                Array list = call[i] as Array;
+                texts[i - 1] = Convert.ToString(call[i]);
+                if (list != null)
+                {
+                    string[] items = new string[list.Length];
+                    for (int j = 0; j < list.Length; j++)
+                    {
+                        items[j] = Convert.ToString(list.GetValue(j));
+                    }
+                    texts[i - 1] = "{" + string.Join(", ", items) + "}";
+                }
             }
             Console.WriteLine("{0}({1})", call[0], string.Join(", ", texts));
         }
