@@ -213,6 +213,7 @@ public class Vee2NetEvent : MarshalByRefObject
 		if((userFuncNames != null) && (sourceType != null) && (sourceObject != null) && (delegates != null))
 		{
 			int eventIdx = 0;
+			int delegateIdx = 0;
 			if(userFuncNames.Length > 0)
 			{
 				do
@@ -225,10 +226,9 @@ public class Vee2NetEvent : MarshalByRefObject
 					EventInfo eventInfo = sourceType.GetEvent(eventName);
 					if(eventInfo != null)
 					{
-						// delegates[eventIdx] is indexed by position in userFuncNames, but the
-						// delegates were built from the filtered event list, so the positions
-						// match only when every user function name found its event.
-						eventInfo.RemoveEventHandler(sourceObject, delegates[eventIdx]);
+						// The delegates were built from the filtered event list, so they are
+						// counted apart from the position in userFuncNames.
+						eventInfo.RemoveEventHandler(sourceObject, delegates[delegateIdx++]);
 					}
 				}while(++eventIdx < userFuncNames.Length);
 			}
@@ -379,6 +379,24 @@ public class Vee2NetEvent : MarshalByRefObject
 	}
 
 	#endregion
+
+	//*************************************************************
+	// Name: GetNativeVariantForObject
+	// Purpose: Called by the delegate bridge to put an event argument
+	//          into a native VARIANT for the vee user function
+	// Inputs: obj - the event argument
+	//		 : pDstNativeVariant - the VARIANT to fill
+	// Output: none; values of types vee supports go as they are, any
+	//         other object as an object reference (VT_UNKNOWN)
+	//*************************************************************
+	public void GetNativeVariantForObject(object obj, IntPtr pDstNativeVariant)
+	{
+		if((obj != null) && !IsDataTypeSupportedByVEE(obj.GetType()))
+		{
+			obj = new UnknownWrapper(obj);
+		}
+		Marshal.GetNativeVariantForObject(obj, pDstNativeVariant);
+	}
 
 	#region Private data
 
