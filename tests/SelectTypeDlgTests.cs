@@ -1,0 +1,258 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using Agilent.Vee.Vee2NetInterop;
+using Xunit;
+
+namespace SelTypeSample
+{
+	public class Widget { public class Part { } }
+	public struct Point3 { public int X; }
+	public enum Shade { Dark }
+	public interface IShape { }
+	[ComImport, Guid("5a0f7d6e-54f1-4bd1-9d4b-0c8e2f1a7b11"), CoClass(typeof(ShapeClass))]
+	public interface IComShape { }
+	public class ShapeClass { }
+}
+
+/// <summary>Records the host's help calls.</summary>
+public class HelpRecorder
+{
+	public ArrayList Calls = new ArrayList();
+	public void ShowHelp(string topic) { Calls.Add(topic); }
+	public void ShowHelp(IntPtr hwnd, string assembly, string memberType, string nspace, string className, string name)
+	{
+		Calls.Add(string.Join("|", assembly, memberType, nspace, className, name));
+	}
+}
+
+public class SelectTypeDlgTests
+{
+	static readonly string TestFile = typeof(SelectTypeDlgTests).Assembly.Location;
+	static readonly string HostFile = typeof(Managed2Vee).Assembly.Location;
+	Exception m_failure;
+
+	/// <summary>Lays out the native records the host hands over, as the example does.</summary>
+	static unsafe IntPtr LayOut(Vee2Net vee2Net, params string[] files)
+	{
+		tagASSEMBLYINFO* records = (tagASSEMBLYINFO*)Marshal.AllocHGlobal(sizeof(tagASSEMBLYINFO) * (files.Length + 1));
+		for (int a = 0; a < files.Length; a++)
+		{
+			ManagedAssemblyInfo info = vee2Net.GetAssemblyReflector().QueryAdvancedAssemblyInfo(AssemblyName.GetAssemblyName(files[a]).FullName, files[a]);
+			tagASSEMBLYINFO* r = records + a;
+			r->name = (char*)Marshal.StringToHGlobalUni(info.Name);
+			r->displayName = (char*)Marshal.StringToHGlobalUni(info.DisplayName);
+			r->fileName = (char*)Marshal.StringToHGlobalUni(files[a]);
+			r->namespaceCount = info.Namespaces.Count;
+			r->namespaces = (char**)Marshal.AllocHGlobal(IntPtr.Size * info.Namespaces.Count);
+			for (int i = 0; i < info.Namespaces.Count; i++)
+				r->namespaces[i] = (char*)Marshal.StringToHGlobalUni((string)info.Namespaces[i]);
+			r->typeCount = info.ManagedTypeInfos.Count;
+			r->types = (tagASSEMTYPEINFO*)Marshal.AllocHGlobal(sizeof(tagASSEMTYPEINFO) * info.ManagedTypeInfos.Count);
+			for (int i = 0; i < info.ManagedTypeInfos.Count; i++)
+			{
+				ManagedTypeInfo t = (ManagedTypeInfo)info.ManagedTypeInfos.GetByIndex(i);
+				r->types[i].name = (char*)Marshal.StringToHGlobalUni(t.Name);
+				r->types[i].type = (int)t.Type;
+				r->types[i].kind = t.TypeKind == TypeKind.Interface ? ASSEMTYPEKIND.ASSEMTYPEKIND_INTERFACE
+					: t.TypeKind == TypeKind.Enum ? ASSEMTYPEKIND.ASSEMTYPEKIND_ENUM
+					: t.TypeKind == TypeKind.Struct ? ASSEMTYPEKIND.ASSEMTYPEKIND_STRUCT : ASSEMTYPEKIND.ASSEMTYPEKIND_CLASSES;
+			}
+		}
+		records[files.Length].name = null;
+		return (IntPtr)records;
+	}
+
+	static Vee2Net NewVee2Net(object host)
+	{
+		Vee2Net vee2Net = new Vee2Net(host, HostFile);
+		ArrayList images = new ArrayList();
+		for (int i = 0; i < 13; i++)
+		{
+			MemoryStream stream = new MemoryStream();
+			new System.Drawing.Bitmap(16, 16).Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+			images.Add(stream.ToArray());
+		}
+		vee2Net.RawImages = images;
+		vee2Net.RawToolBarImages = images;
+		return vee2Net;
+	}
+
+	/// <summary>Runs act on the select-type dialog once it is shown; a failure closes it and is kept.</summary>
+	void Drive(Action<DotNetSelectTypeDlg> act)
+	{
+		Timer timer = new Timer();
+		timer.Interval = 50;
+		timer.Tick += delegate
+		{
+			DotNetSelectTypeDlg dlg = Application.OpenForms.OfType<DotNetSelectTypeDlg>().FirstOrDefault(f => f.Visible);
+			if (dlg == null)
+				return;
+			timer.Stop();
+			try { act(dlg); }
+			catch (Exception e) { m_failure = e; dlg.DialogResult = DialogResult.Abort; }
+		};
+		timer.Start();
+	}
+
+	static T Find<T>(Control root, string text = null) where T : Control
+	{
+		foreach (Control c in root.Controls)
+		{
+			if (c is T && (text == null || c.Text == text))
+				return (T)c;
+			T found = Find<T>(c, text);
+			if (found != null)
+				return found;
+		}
+		return null;
+	}
+
+	static TreeNode Node(TreeNodeCollection nodes, params string[] path)
+	{
+		TreeNode node = null;
+		foreach (string part in path)
+		{
+			node = nodes.Cast<TreeNode>().FirstOrDefault(n => n.Text == part);
+			if (node == null)
+				return null;
+			nodes = node.Nodes;
+		}
+		return node;
+	}
+
+	static void Raise(Control c, string method, EventArgs e)
+	{
+		c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { e });
+		Application.DoEvents();
+	}
+
+	static void Search(DotNetSelectTypeDlg dlg, string text)
+	{
+		TextBox box = Find<DotNetFindTextBox>(dlg);
+		box.Text = text;
+		Raise(box, "OnKeyUp", new KeyEventArgs(Keys.Return));
+	}
+
+	static string[] Rows(DotNetSelectTypeDlg dlg)
+	{
+		return Find<ListView>(dlg).Items.Cast<ListViewItem>()
+			.Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray();
+	}
+
+	[Fact]
+	public void ChooseType_OkHandsBackQualifiedNameAndFile()
+	{
+		Vee2Net vee2Net = NewVee2Net(new Managed2Vee());
+		string name = null, file = null;
+		Drive(dlg =>
+		{
+			TreeView tree = Find<TreeView>(dlg);
+			Assert.Equal(new[] { "Managed2Vee", "Vee2Net.Tests" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
+			Assert.Same(Node(tree.Nodes, "Vee2Net.Tests", "SelTypeSample", "Widget"), tree.SelectedNode);
+			Find<Button>(dlg, "OK").PerformClick();
+		});
+		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(LayOut(vee2Net, HostFile, TestFile), @"Vee2Net.Tests\SelTypeSample\Widget", ref name, ref file);
+		Assert.Null(m_failure);
+		Assert.True(chosen);
+		Assert.Equal(typeof(SelTypeSample.Widget).AssemblyQualifiedName, name);
+		Assert.Equal(TestFile, file);
+	}
+
+	[Fact]
+	public void FindType_ListsMatchesJumpsAndCloses()
+	{
+		Vee2Net vee2Net = NewVee2Net(new Managed2Vee());
+		string name = null, file = null;
+		Drive(dlg =>
+		{
+			int width = dlg.ClientSize.Width;
+			ToolBar bar = Find<ToolBar>(dlg);
+			Raise(bar, "OnButtonClick", new ToolBarButtonClickEventArgs(bar.Buttons[1]));
+			Assert.Equal(width + 350, dlg.ClientSize.Width);
+			Search(dlg, "widget");
+			Assert.Equal(new[] { "Widget|SelTypeSample|Vee2Net.Tests", "Widget.Part|SelTypeSample|Vee2Net.Tests" }, Rows(dlg).OrderBy(r => r.Length));
+			ListView list = Find<ListView>(dlg);
+			list.Items.Cast<ListViewItem>().First(i => i.Text == "Widget.Part").Selected = true;
+			Raise(list, "OnDoubleClick", EventArgs.Empty);
+			Assert.Equal("Widget.Part", Find<TreeView>(dlg).SelectedNode.Text);
+			Find<Button>(Find<DotNetFindControl>(dlg), "").PerformClick();
+			Assert.Null(Find<DotNetFindControl>(dlg));
+			Assert.Equal(width, dlg.ClientSize.Width);
+			Find<Button>(dlg, "OK").PerformClick();
+		});
+		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(LayOut(vee2Net, TestFile), null, ref name, ref file);
+		Assert.Null(m_failure);
+		Assert.True(chosen);
+		Assert.Equal(typeof(SelTypeSample.Widget.Part).AssemblyQualifiedName, name);
+	}
+
+	[Fact]
+	public void Tree_PlacesTypesWithKindsAndHidesComInterfacesThatHaveACoClass()
+	{
+		Vee2Net vee2Net = NewVee2Net(new Managed2Vee());
+		TreeView tree = Find<TreeView>(vee2Net.GetSelectTypeDlg(LayOut(vee2Net, TestFile), null));
+		AssemblyNode an = (AssemblyNode)Node(tree.Nodes, "Vee2Net.Tests");
+		Assert.Equal(typeof(SelectTypeDlgTests).Assembly.FullName + Environment.NewLine + "Location: " + TestFile, an.ToString());
+		Assert.Equal(AssemblyNode.AssemblyImageIndex, an.ImageIndex);
+		Assert.Equal(NamespaceNode.NamespaceImageIndex, Node(tree.Nodes, "Vee2Net.Tests", "SelTypeSample").ImageIndex);
+		// Types without a namespace sit straight under the assembly.
+		Assert.IsType<TypeNode>(Node(tree.Nodes, "Vee2Net.Tests", "HelpRecorder"));
+		string[] kinds = { "Widget", "Point3", "Shade", "IShape", "Widget.Part", "ShapeClass" };
+		TypeNode[] nodes = kinds.Select(k => (TypeNode)Node(tree.Nodes, "Vee2Net.Tests", "SelTypeSample", k)).ToArray();
+		Assert.Equal(new[] { "class", "struct", "enum", "interface", "class", "class" }, nodes.Select(n => n.Kind));
+		Assert.Equal(new[] { TypeNode.ClassImageIndex, TypeNode.StructImageIndex, TypeNode.EnumImageIndex, TypeNode.InterfaceImageIndex }, nodes.Take(4).Select(n => n.SelectedImageIndex));
+		Assert.Equal("SelTypeSample.Widget+Part", nodes[4].FullName);
+		Assert.Equal(TestFile, nodes[4].Assembly);
+		Assert.Null(Node(tree.Nodes, "Vee2Net.Tests", "SelTypeSample", "IComShape"));
+	}
+
+	[Fact]
+	public void NamespaceDisablesOk_HelpReachesHost_CancelHandsBackFalse()
+	{
+		HelpRecorder host = new HelpRecorder();
+		Vee2Net vee2Net = NewVee2Net(host);
+		string name = null, file = null;
+		Drive(dlg =>
+		{
+			TreeView tree = Find<TreeView>(dlg);
+			tree.SelectedNode = Node(tree.Nodes, "Vee2Net.Tests", "SelTypeSample");
+			Assert.False(Find<Button>(dlg, "OK").Enabled);
+			Assert.Equal("namespace SelTypeSample", Find<TextBox>(dlg, "namespace SelTypeSample").Text);
+			tree.SelectedNode = Node(tree.Nodes, "Vee2Net.Tests", "SelTypeSample", "Shade");
+			Assert.True(Find<Button>(dlg, "OK").Enabled);
+			Find<Button>(dlg, "Help").PerformClick();
+			Find<Button>(dlg, "Type Help").PerformClick();
+			Find<Button>(dlg, "Cancel").PerformClick();
+		});
+		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(LayOut(vee2Net, TestFile), null, ref name, ref file);
+		Assert.Null(m_failure);
+		Assert.False(chosen);
+		Assert.Null(name);
+		Assert.Equal(new[] { "net_operations_builder", TestFile + "|T_|SelTypeSample|Shade|" }, host.Calls.Cast<string>());
+	}
+
+	[Fact]
+	public void SecondGetSelectTypeDlg_RefreshesTreeAndRerunsSearch()
+	{
+		Vee2Net vee2Net = NewVee2Net(new Managed2Vee());
+		string name = null, file = null;
+		Drive(dlg =>
+		{
+			Raise(Find<ToolBar>(dlg), "OnButtonClick", new ToolBarButtonClickEventArgs(Find<ToolBar>(dlg).Buttons[1]));
+			Search(dlg, "Managed2Vee");
+			Assert.Equal(new[] { "No type found." }, Rows(dlg));
+			vee2Net.GetSelectTypeDlg(LayOut(vee2Net, HostFile), null);
+			Application.DoEvents();
+			Assert.Equal(new[] { "Managed2Vee" }, Find<TreeView>(dlg).Nodes.Cast<TreeNode>().Select(n => n.Text));
+			Assert.Equal(new[] { "Managed2Vee|Agilent.Vee.Vee2NetInterop|Managed2Vee" }, Rows(dlg));
+			Find<Button>(dlg, "Cancel").PerformClick();
+		});
+		vee2Net.ShowDotNetSelectTypeDlg(LayOut(vee2Net, TestFile), null, ref name, ref file);
+		Assert.Null(m_failure);
+	}
+}
