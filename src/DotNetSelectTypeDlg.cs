@@ -329,14 +329,15 @@ public partial class DotNetSelectTypeDlg : System.Windows.Forms.Form
 	public unsafe void SetInputs(tagASSEMBLYINFO* pAssemblyInfos, string selectedDotNetPath)
 	{
 		// The old pointer is kept only to tell the first call from a later refresh; the search
-		// reruns only on a refresh, so that old results match the new tree.
+		// reruns only on a refresh, so that old results match the new tree, and only once the find
+		// panel has been shown: BeginInvoke throws while the find control has no window handle.
 		tagASSEMBLYINFO* oldAssemblyInfos = m_assemblyInfos;
 		m_assemblyInfos = pAssemblyInfos;
 		m_selectedDotNetPath = selectedDotNetPath;
 		this.PopulateSelectTypeTreeView();
 		// The count includes every nested node, so the find control can search the whole tree.
 		m_findControl.TotalNodes = m_treeView.GetNodeCount(true);
-		if(oldAssemblyInfos != null)
+		if(oldAssemblyInfos != null && m_findControl.IsHandleCreated)
 		{
 			m_findControl.StartFind();
 		}

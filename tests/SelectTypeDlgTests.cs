@@ -195,7 +195,10 @@ public class SelectTypeDlgTests
 	public void Tree_PlacesTypesWithKindsAndHidesComInterfacesThatHaveACoClass()
 	{
 		Vee2Net vee2Net = NewVee2Net(new Managed2Vee());
+		vee2Net.GetSelectTypeDlg(LayOut(vee2Net, HostFile), null);
+		// A second call, with the find panel never shown, replaces the tree.
 		TreeView tree = Find<TreeView>(vee2Net.GetSelectTypeDlg(LayOut(vee2Net, TestFile), null));
+		Assert.Single(tree.Nodes);
 		AssemblyNode an = (AssemblyNode)Node(tree.Nodes, "Vee2Net.Tests");
 		Assert.Equal(typeof(SelectTypeDlgTests).Assembly.FullName + Environment.NewLine + "Location: " + TestFile, an.ToString());
 		Assert.Equal(AssemblyNode.AssemblyImageIndex, an.ImageIndex);
