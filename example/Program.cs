@@ -12,7 +12,7 @@ using Agilent.Vee.Vee2NetInterop;
 /// the native assembly records for the assemblies named on the command line, then shows the
 /// Select-a-Type, Select-a-Member and Edit-Member dialogs in turn and prints what each hands back.
 /// </summary>
-static class Program
+public static class Program
 {
 	[STAThread]
 	static unsafe int Main(string[] args)
@@ -29,36 +29,8 @@ static class Program
 		vee2Net.RawImages = images;
 		vee2Net.RawToolBarImages = images;
 
-		// One record per assembly and one ending record whose name is null.
-		tagASSEMBLYINFO* records = (tagASSEMBLYINFO*)Marshal.AllocHGlobal(sizeof(tagASSEMBLYINFO) * (args.Length + 1));
-		for (int a = 0; a < args.Length; a++)
-		{
-			string path = Path.GetFullPath(args[a]);
-			ManagedAssemblyInfo info = vee2Net.GetAssemblyReflector().QueryAdvancedAssemblyInfo(AssemblyName.GetAssemblyName(path).FullName, path);
-			tagASSEMBLYINFO* record = records + a;
-			record->name = (char*)Marshal.StringToHGlobalUni(info.Name);
-			record->displayName = (char*)Marshal.StringToHGlobalUni(info.DisplayName);
-			record->fileName = (char*)Marshal.StringToHGlobalUni(path);
-			record->namespaceCount = info.Namespaces.Count;
-			record->namespaces = (char**)Marshal.AllocHGlobal(IntPtr.Size * info.Namespaces.Count);
-			for (int i = 0; i < info.Namespaces.Count; i++)
-				record->namespaces[i] = (char*)Marshal.StringToHGlobalUni((string)info.Namespaces[i]);
-			record->typeCount = info.ManagedTypeInfos.Count;
-			record->types = (tagASSEMTYPEINFO*)Marshal.AllocHGlobal(sizeof(tagASSEMTYPEINFO) * info.ManagedTypeInfos.Count);
-			for (int i = 0; i < info.ManagedTypeInfos.Count; i++)
-			{
-				ManagedTypeInfo typeInfo = (ManagedTypeInfo)info.ManagedTypeInfos.GetByIndex(i);
-				record->types[i].name = (char*)Marshal.StringToHGlobalUni(typeInfo.Name);
-				record->types[i].type = (int)typeInfo.Type;
-				record->types[i].kind = typeInfo.TypeKind == TypeKind.Interface ? ASSEMTYPEKIND.ASSEMTYPEKIND_INTERFACE
-					: typeInfo.TypeKind == TypeKind.Enum ? ASSEMTYPEKIND.ASSEMTYPEKIND_ENUM
-					: typeInfo.TypeKind == TypeKind.Struct ? ASSEMTYPEKIND.ASSEMTYPEKIND_STRUCT : ASSEMTYPEKIND.ASSEMTYPEKIND_CLASSES;
-			}
-		}
-		records[args.Length].name = null;
-
 		string qualifiedName = null, file = null;
-		bool chosen = vee2Net.ShowDotNetSelectTypeDlg((IntPtr)records, null, ref qualifiedName, ref file);
+		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(LayOut(vee2Net, args), null, ref qualifiedName, ref file);
 		Console.WriteLine("Select a Type: {0} {1} {2}", chosen, qualifiedName, file);
 		if (!chosen)
 			return 1;
@@ -81,5 +53,41 @@ static class Program
 		for (int i = 0; names != null && i < names.Count; i++)
 			Console.WriteLine("  terminal: {0} {1} {2} {3}", names[i], dirs[i], types[i], shapes[i]);
 		return 0;
+	}
+
+	/// <summary>
+	/// Lays out the native records the host hands to the Select-a-Type dialog: one tagASSEMBLYINFO
+	/// per assembly file, from AssemblyReflector.QueryAdvancedAssemblyInfo, and an ending record
+	/// whose name is null.
+	/// </summary>
+	public static unsafe IntPtr LayOut(Vee2Net vee2Net, params string[] files)
+	{
+		tagASSEMBLYINFO* records = (tagASSEMBLYINFO*)Marshal.AllocHGlobal(sizeof(tagASSEMBLYINFO) * (files.Length + 1));
+		for (int a = 0; a < files.Length; a++)
+		{
+			string path = Path.GetFullPath(files[a]);
+			ManagedAssemblyInfo info = vee2Net.GetAssemblyReflector().QueryAdvancedAssemblyInfo(AssemblyName.GetAssemblyName(path).FullName, path);
+			tagASSEMBLYINFO* record = records + a;
+			record->name = (char*)Marshal.StringToHGlobalUni(info.Name);
+			record->displayName = (char*)Marshal.StringToHGlobalUni(info.DisplayName);
+			record->fileName = (char*)Marshal.StringToHGlobalUni(path);
+			record->namespaceCount = info.Namespaces.Count;
+			record->namespaces = (char**)Marshal.AllocHGlobal(IntPtr.Size * info.Namespaces.Count);
+			for (int i = 0; i < info.Namespaces.Count; i++)
+				record->namespaces[i] = (char*)Marshal.StringToHGlobalUni((string)info.Namespaces[i]);
+			record->typeCount = info.ManagedTypeInfos.Count;
+			record->types = (tagASSEMTYPEINFO*)Marshal.AllocHGlobal(sizeof(tagASSEMTYPEINFO) * info.ManagedTypeInfos.Count);
+			for (int i = 0; i < info.ManagedTypeInfos.Count; i++)
+			{
+				ManagedTypeInfo typeInfo = (ManagedTypeInfo)info.ManagedTypeInfos.GetByIndex(i);
+				record->types[i].name = (char*)Marshal.StringToHGlobalUni(typeInfo.Name);
+				record->types[i].type = (int)typeInfo.Type;
+				record->types[i].kind = typeInfo.TypeKind == TypeKind.Interface ? ASSEMTYPEKIND.ASSEMTYPEKIND_INTERFACE
+					: typeInfo.TypeKind == TypeKind.Enum ? ASSEMTYPEKIND.ASSEMTYPEKIND_ENUM
+					: typeInfo.TypeKind == TypeKind.Struct ? ASSEMTYPEKIND.ASSEMTYPEKIND_STRUCT : ASSEMTYPEKIND.ASSEMTYPEKIND_CLASSES;
+			}
+		}
+		records[files.Length].name = null;
+		return (IntPtr)records;
 	}
 }

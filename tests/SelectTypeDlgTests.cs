@@ -36,37 +36,6 @@ public class SelectTypeDlgTests
 	static readonly string HostFile = typeof(Managed2Vee).Assembly.Location;
 	Exception m_failure;
 
-	/// <summary>Lays out the native records the host hands over, as the example does.</summary>
-	static unsafe IntPtr LayOut(Vee2Net vee2Net, params string[] files)
-	{
-		tagASSEMBLYINFO* records = (tagASSEMBLYINFO*)Marshal.AllocHGlobal(sizeof(tagASSEMBLYINFO) * (files.Length + 1));
-		for (int a = 0; a < files.Length; a++)
-		{
-			ManagedAssemblyInfo info = vee2Net.GetAssemblyReflector().QueryAdvancedAssemblyInfo(AssemblyName.GetAssemblyName(files[a]).FullName, files[a]);
-			tagASSEMBLYINFO* r = records + a;
-			r->name = (char*)Marshal.StringToHGlobalUni(info.Name);
-			r->displayName = (char*)Marshal.StringToHGlobalUni(info.DisplayName);
-			r->fileName = (char*)Marshal.StringToHGlobalUni(files[a]);
-			r->namespaceCount = info.Namespaces.Count;
-			r->namespaces = (char**)Marshal.AllocHGlobal(IntPtr.Size * info.Namespaces.Count);
-			for (int i = 0; i < info.Namespaces.Count; i++)
-				r->namespaces[i] = (char*)Marshal.StringToHGlobalUni((string)info.Namespaces[i]);
-			r->typeCount = info.ManagedTypeInfos.Count;
-			r->types = (tagASSEMTYPEINFO*)Marshal.AllocHGlobal(sizeof(tagASSEMTYPEINFO) * info.ManagedTypeInfos.Count);
-			for (int i = 0; i < info.ManagedTypeInfos.Count; i++)
-			{
-				ManagedTypeInfo t = (ManagedTypeInfo)info.ManagedTypeInfos.GetByIndex(i);
-				r->types[i].name = (char*)Marshal.StringToHGlobalUni(t.Name);
-				r->types[i].type = (int)t.Type;
-				r->types[i].kind = t.TypeKind == TypeKind.Interface ? ASSEMTYPEKIND.ASSEMTYPEKIND_INTERFACE
-					: t.TypeKind == TypeKind.Enum ? ASSEMTYPEKIND.ASSEMTYPEKIND_ENUM
-					: t.TypeKind == TypeKind.Struct ? ASSEMTYPEKIND.ASSEMTYPEKIND_STRUCT : ASSEMTYPEKIND.ASSEMTYPEKIND_CLASSES;
-			}
-		}
-		records[files.Length].name = null;
-		return (IntPtr)records;
-	}
-
 	static Vee2Net NewVee2Net(object host)
 	{
 		Vee2Net vee2Net = new Vee2Net(host, HostFile);
@@ -156,7 +125,7 @@ public class SelectTypeDlgTests
 			Assert.Same(Node(tree.Nodes, "Vee2Net.Tests", "SelTypeSample", "Widget"), tree.SelectedNode);
 			Find<Button>(dlg, "OK").PerformClick();
 		});
-		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(LayOut(vee2Net, HostFile, TestFile), @"Vee2Net.Tests\SelTypeSample\Widget", ref name, ref file);
+		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(Program.LayOut(vee2Net, HostFile, TestFile), @"Vee2Net.Tests\SelTypeSample\Widget", ref name, ref file);
 		Assert.Null(m_failure);
 		Assert.True(chosen);
 		Assert.Equal(typeof(SelTypeSample.Widget).AssemblyQualifiedName, name);
@@ -185,7 +154,7 @@ public class SelectTypeDlgTests
 			Assert.Equal(width, dlg.ClientSize.Width);
 			Find<Button>(dlg, "OK").PerformClick();
 		});
-		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(LayOut(vee2Net, TestFile), null, ref name, ref file);
+		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(Program.LayOut(vee2Net, TestFile), null, ref name, ref file);
 		Assert.Null(m_failure);
 		Assert.True(chosen);
 		Assert.Equal(typeof(SelTypeSample.Widget.Part).AssemblyQualifiedName, name);
@@ -195,9 +164,9 @@ public class SelectTypeDlgTests
 	public void Tree_PlacesTypesWithKindsAndHidesComInterfacesThatHaveACoClass()
 	{
 		Vee2Net vee2Net = NewVee2Net(new Managed2Vee());
-		vee2Net.GetSelectTypeDlg(LayOut(vee2Net, HostFile), null);
+		vee2Net.GetSelectTypeDlg(Program.LayOut(vee2Net, HostFile), null);
 		// A second call, with the find panel never shown, replaces the tree.
-		TreeView tree = Find<TreeView>(vee2Net.GetSelectTypeDlg(LayOut(vee2Net, TestFile), null));
+		TreeView tree = Find<TreeView>(vee2Net.GetSelectTypeDlg(Program.LayOut(vee2Net, TestFile), null));
 		Assert.Single(tree.Nodes);
 		AssemblyNode an = (AssemblyNode)Node(tree.Nodes, "Vee2Net.Tests");
 		Assert.Equal(typeof(SelectTypeDlgTests).Assembly.FullName + Environment.NewLine + "Location: " + TestFile, an.ToString());
@@ -232,7 +201,7 @@ public class SelectTypeDlgTests
 			Find<Button>(dlg, "Type Help").PerformClick();
 			Find<Button>(dlg, "Cancel").PerformClick();
 		});
-		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(LayOut(vee2Net, TestFile), null, ref name, ref file);
+		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(Program.LayOut(vee2Net, TestFile), null, ref name, ref file);
 		Assert.Null(m_failure);
 		Assert.False(chosen);
 		Assert.Null(name);
@@ -249,13 +218,13 @@ public class SelectTypeDlgTests
 			Raise(Find<ToolBar>(dlg), "OnButtonClick", new ToolBarButtonClickEventArgs(Find<ToolBar>(dlg).Buttons[1]));
 			Search(dlg, "Managed2Vee");
 			Assert.Equal(new[] { "No type found." }, Rows(dlg));
-			vee2Net.GetSelectTypeDlg(LayOut(vee2Net, HostFile), null);
+			vee2Net.GetSelectTypeDlg(Program.LayOut(vee2Net, HostFile), null);
 			Application.DoEvents();
 			Assert.Equal(new[] { "Managed2Vee" }, Find<TreeView>(dlg).Nodes.Cast<TreeNode>().Select(n => n.Text));
 			Assert.Equal(new[] { "Managed2Vee|Agilent.Vee.Vee2NetInterop|Managed2Vee" }, Rows(dlg));
 			Find<Button>(dlg, "Cancel").PerformClick();
 		});
-		vee2Net.ShowDotNetSelectTypeDlg(LayOut(vee2Net, TestFile), null, ref name, ref file);
+		vee2Net.ShowDotNetSelectTypeDlg(Program.LayOut(vee2Net, TestFile), null, ref name, ref file);
 		Assert.Null(m_failure);
 	}
 }
