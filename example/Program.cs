@@ -19,13 +19,7 @@ public static class Program
 	{
 		Managed2Vee host = new Managed2Vee();
 		Vee2Net vee2Net = new Vee2Net(host, typeof(Managed2Vee).Assembly.Location);
-		ArrayList images = new ArrayList();
-		for (int i = 0; i < 16; i++)
-		{
-			MemoryStream stream = new MemoryStream();
-			new Bitmap(16, 16).Save(stream, ImageFormat.Png);
-			images.Add(stream.ToArray());
-		}
+		ArrayList images = BlankImages(16);
 		vee2Net.RawImages = images;
 		vee2Net.RawToolBarImages = images;
 
@@ -53,6 +47,19 @@ public static class Program
 		for (int i = 0; names != null && i < names.Count; i++)
 			Console.WriteLine("  terminal: {0} {1} {2} {3}", names[i], dirs[i], types[i], shapes[i]);
 		return 0;
+	}
+
+	/// <summary>Makes count blank 16 x 16 PNG images, the placeholders handed over as the library's images.</summary>
+	public static ArrayList BlankImages(int count)
+	{
+		ArrayList images = new ArrayList();
+		for (int i = 0; i < count; i++)
+		{
+			MemoryStream stream = new MemoryStream();
+			new Bitmap(16, 16).Save(stream, ImageFormat.Png);
+			images.Add(stream.ToArray());
+		}
+		return images;
 	}
 
 	/// <summary>

@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Agilent.Vee.Vee2NetInterop;
 using Xunit;
+using static DialogDriver;
 
 namespace BuildFixtures
 {
@@ -45,11 +46,6 @@ public class BuildJobsTests
 {
     static readonly string TestDll = typeof(BuildJobsTests).Assembly.Location;
 
-    static Vee2Net NewVee2Net()
-    {
-        return new Vee2Net(new Managed2Vee(), typeof(Managed2Vee).Assembly.Location);
-    }
-
     static IntPtr Unk(object o) { return Marshal.GetIUnknownForObject(o); }
     static IntPtr Handle(object o) { return GCHandle.ToIntPtr(GCHandle.Alloc(o)); }
 
@@ -70,7 +66,7 @@ public class BuildJobsTests
     [Fact]
     public void ImageListsAreBuiltFromRawBytesAndCachedUntilReplaced()
     {
-        Vee2Net vee2Net = NewVee2Net();
+        Vee2Net vee2Net = new Vee2Net(new Managed2Vee(), typeof(Managed2Vee).Assembly.Location);
         Assert.Null(vee2Net.GetImages());
         Assert.Null(vee2Net.GetToolBarImages());
 
@@ -146,14 +142,13 @@ public class BuildJobsTests
         BuildFixtures.Dial dial = new BuildFixtures.Dial();
         PropertyGrid grid = null;
         string caution = null;
-        OnTimer(delegate
+        Drive<Form>(dialog =>
         {
-            grid = (PropertyGrid)Application.OpenForms[Application.OpenForms.Count - 1].Controls[0];
+            grid = (PropertyGrid)dialog.Controls[0];
             grid.SelectedGridItem = FindItem(grid.SelectedGridItem, "Level");
             // A property that can't round-trip through a string or bytes brings up the caution.
-            OnTimer(delegate
+            Drive<Form>(box =>
             {
-                Form box = Application.OpenForms[Application.OpenForms.Count - 1];
                 caution = box.Text;
                 box.Close();
             });
@@ -168,15 +163,8 @@ public class BuildJobsTests
         Assert.Equal("VEE Caution", caution);
 
         // Nothing edited in the next showing: false.
-        OnTimer(delegate { ((Button)grid.Parent.Controls[1].Controls[0]).PerformClick(); });
+        Drive<Form>(dialog => ((Button)grid.Parent.Controls[1].Controls[0]).PerformClick());
         Assert.False(vee2Net.ShowPropertyDialog(Unk(dial), "dial1"));
-    }
-
-    static void OnTimer(Action action)
-    {
-        Timer timer = new Timer { Interval = 300 };
-        timer.Tick += delegate { timer.Stop(); action(); };
-        timer.Start();
     }
 
     static GridItem FindItem(GridItem item, string label)

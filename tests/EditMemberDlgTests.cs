@@ -2,7 +2,9 @@ using System;
 using System.Collections;
 using System.Drawing;
 using System.Windows.Forms;
+using Agilent.Vee.Vee2NetInterop;
 using Xunit;
+using static DialogDriver;
 
 namespace EditFixtures
 {
@@ -21,13 +23,6 @@ namespace EditFixtures
     public class Driver
     {
         public void Initialize(string ResourceName, bool IdQuery, bool Reset, string OptionString) { }
-    }
-
-    /// <summary>Host object that records the help topics it is asked for.</summary>
-    public class HelpHost
-    {
-        public ArrayList Topics = new ArrayList();
-        public void ShowHelp(string helpTopic) { Topics.Add(helpTopic); }
     }
 }
 
@@ -48,46 +43,19 @@ public class EditMemberDlgTests
 
     static Result Show(Vee2Net vee2Net, string memberInfoStr, string button, string[] values = null, ArrayList paramStrList = null, ArrayList terminalNames = null, string prefix = "", string addrString = null, bool isSet = false, bool isStatic = false)
     {
-        Timer timer = new Timer();
-        timer.Interval = 100;
-        timer.Tick += delegate
+        Drive<DotNetEditMemberDlg>(dialog =>
         {
-            timer.Stop();
-            Form dialog = null;
-            foreach (Form f in Application.OpenForms)
-                if (f is DotNetEditMemberDlg)
-                    dialog = f;
-            foreach (Control c in All(dialog))
-            {
-                if (c is PropertyGrid && values != null)
-                    for (int i = 0; i < values.Length; i += 2)
-                        ((PropertyTable)((PropertyGrid)c).SelectedObject)[values[i]] = values[i + 1];
-            }
+            for (int i = 0; values != null && i < values.Length; i += 2)
+                ((PropertyTable)Find<PropertyGrid>(dialog).SelectedObject)[values[i]] = values[i + 1];
             foreach (string text in button.Split(','))
-                foreach (Control c in All(dialog))
-                    if (c is Button && c.Text == text)
-                        ((Button)c).PerformClick();
-        };
-        timer.Start();
+                Find<Button>(dialog, text).PerformClick();
+        });
         Result r = new Result();
         r.Names = terminalNames;
         r.Ok = vee2Net.ShowDotNetEditMemberDlg(typeof(EditFixtures.Calc).AssemblyQualifiedName, null, memberInfoStr, paramStrList, prefix, addrString, true, false, isSet, isStatic,
             ref r.Nop, ref r.Code, ref r.Names, ref r.Dirs, ref r.Types, ref r.Shapes, null);
-        timer.Dispose();
         return r;
     }
-
-    static System.Collections.Generic.IEnumerable<Control> All(Control parent)
-    {
-        foreach (Control c in parent.Controls)
-        {
-            yield return c;
-            foreach (Control d in All(c))
-                yield return d;
-        }
-    }
-
-    static Vee2Net NewVee2Net() { return new Vee2Net(new Agilent.Vee.Vee2NetInterop.Managed2Vee(), null); }
 
     [Fact]
     public void StaticMethodWithOneConstantAndOneTerminal()
@@ -150,8 +118,8 @@ public class EditMemberDlgTests
     [Fact]
     public void NopHelpAndCancel()
     {
-        EditFixtures.HelpHost host = new EditFixtures.HelpHost();
-        Vee2Net vee2Net = new Vee2Net(host, null);
+        Managed2Vee host = new Managed2Vee();
+        Vee2Net vee2Net = NewVee2Net(host);
         Result nop = Show(vee2Net, "Int32 Add(Int32, Int32)", "NOP", isStatic: true);
         Assert.True(nop.Ok);
         Assert.True(nop.Nop);
@@ -161,6 +129,6 @@ public class EditMemberDlgTests
         Assert.False(cancel.Ok);
         Assert.Null(cancel.Code);
         Assert.Same(kept, cancel.Names);
-        Assert.Equal(new[] { "net_operations_builder" }, host.Topics.ToArray());
+        Assert.Equal(new object[] { "ShowHelp", "net_operations_builder" }, (object[])Assert.Single(host.Calls));
     }
 }

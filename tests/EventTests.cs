@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using Agilent.Vee.Vee2NetInterop;
 using Xunit;
+using static DialogDriver;
 
 public delegate void MovedHandler(int x, string name);
 
@@ -25,7 +26,7 @@ public class EventTests
     Managed2Vee m_host = new Managed2Vee();
     Vee2NetEvent m_events;
 
-    public EventTests() { m_events = new Vee2Net(m_host, typeof(Managed2Vee).Assembly.Location).GetVee2NetEvent(); }
+    public EventTests() { m_events = NewVee2Net(m_host).GetVee2NetEvent(); }
 
     bool Add(object source, int idNPort, params string[] userFuncNames)
     {

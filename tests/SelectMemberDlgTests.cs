@@ -1,9 +1,10 @@
 using System;
-using System.Collections;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using Agilent.Vee.Vee2NetInterop;
 using Xunit;
+using static DialogDriver;
 
 public class SelectMemberDlgTests
 {
@@ -22,63 +23,6 @@ public class SelectMemberDlgTests
     public interface ISub { IInner Inner { get; } void Reset(); }
     public interface IDriver { ISub Sub { get; } string Model { get; } }
 
-    public class Host
-    {
-        public ArrayList Topics = new ArrayList();
-        public void ShowHelp(string helpTopic) { Topics.Add(helpTopic); }
-    }
-
-    static Vee2Net NewVee2Net(Host host)
-    {
-        Vee2Net v = new Vee2Net(host, null);
-        ArrayList raw = new ArrayList();
-        for (int i = 0; i < 13; i++)
-        {
-            System.IO.MemoryStream ms = new System.IO.MemoryStream();
-            new System.Drawing.Bitmap(16, 16).Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-            raw.Add(ms.ToArray());
-        }
-        v.RawImages = raw;
-        return v;
-    }
-
-    // Runs act on the open dialog once its message loop runs.
-    static void Drive(Action<DotNetSelectMemberDlg> act)
-    {
-        Timer t = new Timer();
-        t.Interval = 50;
-        t.Tick += delegate
-        {
-            t.Stop();
-            act(Application.OpenForms.OfType<DotNetSelectMemberDlg>().Single(f => f.Visible));
-        };
-        t.Start();
-    }
-
-    static T Find<T>(Control c) where T : Control
-    {
-        foreach (Control child in c.Controls)
-        {
-            T found = child as T ?? Find<T>(child);
-            if (found != null) return found;
-        }
-        return null;
-    }
-
-    static Button ButtonOf(Form f, string text)
-    {
-        return (Button)FindAll(f).First(c => c is Button && c.Text == text);
-    }
-
-    static System.Collections.Generic.IEnumerable<Control> FindAll(Control c)
-    {
-        foreach (Control child in c.Controls)
-        {
-            yield return child;
-            foreach (Control d in FindAll(child)) yield return d;
-        }
-    }
-
     // Selects the node below parent (the root when null) whose text starts with start and ends with end.
     static TreeNode Select(Form f, TreeNode parent, string start, string end = "")
     {
@@ -91,13 +35,13 @@ public class SelectMemberDlgTests
 
     static void Choose(string start, string end = "")
     {
-        Drive(f => { Select(f, null, start, end); ButtonOf(f, "OK").PerformClick(); });
+        Drive<DotNetSelectMemberDlg>(f => { Select(f, null, start, end); Find<Button>(f, "OK").PerformClick(); });
     }
 
     [Fact]
     public void ShowSelectMember_HandsBackTheChoiceAndReopensWithIt()
     {
-        Vee2Net v = NewVee2Net(new Host());
+        Vee2Net v = NewVee2Net();
         string mi = null, prefix = null;
         bool isSet = true, isStatic = true;
         Choose("Int32 Add(");
@@ -109,11 +53,11 @@ public class SelectMemberDlgTests
         Assert.False(isStatic);
 
         string shownAgain = null;
-        Drive(f =>
+        Drive<DotNetSelectMemberDlg>(f =>
         {
             shownAgain = Find<TreeView>(f).SelectedNode.Text;
             Select(f, null, "Count", "(Set)");
-            ButtonOf(f, "OK").PerformClick();
+            Find<Button>(f, "OK").PerformClick();
         });
         Assert.Equal(h, v.ShowDotNetSelectMemberDlg(h, null, null, false, ref mi, ref prefix, ref isSet, ref isStatic, null));
         Assert.StartsWith("Int32 Add(", shownAgain);
@@ -128,7 +72,7 @@ public class SelectMemberDlgTests
     [Fact]
     public void EachKindOfMember_GivesItsMemberInfoString_SetAndStaticFlags()
     {
-        DotNetSelectMemberDlg dlg = new DotNetSelectMemberDlg(NewVee2Net(new Host()), typeof(Calc), null, false, null, null);
+        DotNetSelectMemberDlg dlg = new DotNetSelectMemberDlg(NewVee2Net(), typeof(Calc), null, false, null, null);
         TreeNodeCollection members = Find<TreeView>(dlg).Nodes[0].Nodes;
         Assert.Equal(2, members.Cast<TreeNode>().Count(n => n.Text.StartsWith("Count ")));
         Assert.Equal(1, members.Cast<TreeNode>().Count(n => n.Text.StartsWith("Name ")));
@@ -160,20 +104,20 @@ public class SelectMemberDlgTests
     [Fact]
     public void IviDriver_SubObjectsOpenAndGivePrefix()
     {
-        Vee2Net v = NewVee2Net(new Host());
+        Vee2Net v = NewVee2Net();
         DotNetSelectMemberDlg dlg = new DotNetSelectMemberDlg(v, typeof(IDriver), null, true, null, null);
         bool okOnBranch = true, stillOpen = false;
-        Drive(f =>
+        Drive<DotNetSelectMemberDlg>(f =>
         {
             TreeNode sub = Select(f, null, "Sub");
-            okOnBranch = ButtonOf(f, "OK").Enabled;
+            okOnBranch = Find<Button>(f, "OK").Enabled;
             typeof(TreeView).GetMethod("OnDoubleClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(Find<TreeView>(f), new object[] { EventArgs.Empty });
             stillOpen = f.Visible;
             sub.Expand();
             TreeNode inner = Select(f, sub, "Inner");
             inner.Expand();
             Select(f, inner, "Int32 Measure(");
-            ButtonOf(f, "OK").PerformClick();
+            Find<Button>(f, "OK").PerformClick();
         });
         Assert.Equal(DialogResult.OK, dlg.ShowDialog());
         Assert.False(okOnBranch);
@@ -195,23 +139,23 @@ public class SelectMemberDlgTests
     [Fact]
     public void DocBoxHelpAndCancel()
     {
-        Host host = new Host();
+        Managed2Vee host = new Managed2Vee();
         Vee2Net v = NewVee2Net(host);
         string mi = "before", prefix = "p";
         bool isSet = true, isStatic = true;
         string nodeText = null, boxText = null, tag = null;
-        Drive(f =>
+        Drive<DotNetSelectMemberDlg>(f =>
         {
             nodeText = Select(f, null, "Int32 Twice(").Text;
             boxText = Find<TextBox>(f).Text;
             tag = (string)f.Tag;
-            ButtonOf(f, "Help").PerformClick();
-            ButtonOf(f, "Cancel").PerformClick();
+            Find<Button>(f, "Help").PerformClick();
+            Find<Button>(f, "Cancel").PerformClick();
         });
         IntPtr h = v.ShowDotNetSelectMemberDlg(IntPtr.Zero, typeof(Calc).AssemblyQualifiedName, "/nonexistent/Calc.dll", false, ref mi, ref prefix, ref isSet, ref isStatic, null);
         Assert.Equal(IntPtr.Zero, h);
         Assert.Equal(nodeText, boxText);
-        Assert.Equal(new[] { tag }, host.Topics.Cast<string>());
+        Assert.Equal(new object[] { "ShowHelp", tag }, (object[])Assert.Single(host.Calls));
         Assert.NotNull(tag);
         Assert.Equal("before", mi);
         Assert.Equal("p", prefix);

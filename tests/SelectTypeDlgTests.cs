@@ -1,12 +1,11 @@
 using System;
-using System.Collections;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Agilent.Vee.Vee2NetInterop;
 using Xunit;
+using static DialogDriver;
 
 namespace SelTypeSample
 {
@@ -19,67 +18,10 @@ namespace SelTypeSample
 	public class ShapeClass { }
 }
 
-/// <summary>Records the host's help calls.</summary>
-public class HelpRecorder
-{
-	public ArrayList Calls = new ArrayList();
-	public void ShowHelp(string topic) { Calls.Add(topic); }
-	public void ShowHelp(IntPtr hwnd, string assembly, string memberType, string nspace, string className, string name)
-	{
-		Calls.Add(string.Join("|", assembly, memberType, nspace, className, name));
-	}
-}
-
 public class SelectTypeDlgTests
 {
 	static readonly string TestFile = typeof(SelectTypeDlgTests).Assembly.Location;
 	static readonly string HostFile = typeof(Managed2Vee).Assembly.Location;
-	Exception m_failure;
-
-	static Vee2Net NewVee2Net(object host)
-	{
-		Vee2Net vee2Net = new Vee2Net(host, HostFile);
-		ArrayList images = new ArrayList();
-		for (int i = 0; i < 13; i++)
-		{
-			MemoryStream stream = new MemoryStream();
-			new System.Drawing.Bitmap(16, 16).Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-			images.Add(stream.ToArray());
-		}
-		vee2Net.RawImages = images;
-		vee2Net.RawToolBarImages = images;
-		return vee2Net;
-	}
-
-	/// <summary>Runs act on the select-type dialog once it is shown; a failure closes it and is kept.</summary>
-	void Drive(Action<DotNetSelectTypeDlg> act)
-	{
-		Timer timer = new Timer();
-		timer.Interval = 50;
-		timer.Tick += delegate
-		{
-			DotNetSelectTypeDlg dlg = Application.OpenForms.OfType<DotNetSelectTypeDlg>().FirstOrDefault(f => f.Visible);
-			if (dlg == null)
-				return;
-			timer.Stop();
-			try { act(dlg); }
-			catch (Exception e) { m_failure = e; dlg.DialogResult = DialogResult.Abort; }
-		};
-		timer.Start();
-	}
-
-	static T Find<T>(Control root, string text = null) where T : Control
-	{
-		foreach (Control c in root.Controls)
-		{
-			if (c is T && (text == null || c.Text == text))
-				return (T)c;
-			T found = Find<T>(c, text);
-			if (found != null)
-				return found;
-		}
-		return null;
-	}
 
 	static TreeNode Node(TreeNodeCollection nodes, params string[] path)
 	{
@@ -116,9 +58,9 @@ public class SelectTypeDlgTests
 	[Fact]
 	public void ChooseType_OkHandsBackQualifiedNameAndFile()
 	{
-		Vee2Net vee2Net = NewVee2Net(new Managed2Vee());
+		Vee2Net vee2Net = NewVee2Net();
 		string name = null, file = null;
-		Drive(dlg =>
+		Drive<DotNetSelectTypeDlg>(dlg =>
 		{
 			TreeView tree = Find<TreeView>(dlg);
 			Assert.Equal(new[] { "Managed2Vee", "Vee2Net.Tests" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
@@ -126,7 +68,7 @@ public class SelectTypeDlgTests
 			Find<Button>(dlg, "OK").PerformClick();
 		});
 		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(Program.LayOut(vee2Net, HostFile, TestFile), @"Vee2Net.Tests\SelTypeSample\Widget", ref name, ref file);
-		Assert.Null(m_failure);
+		Assert.Null(Failure);
 		Assert.True(chosen);
 		Assert.Equal(typeof(SelTypeSample.Widget).AssemblyQualifiedName, name);
 		Assert.Equal(TestFile, file);
@@ -135,9 +77,9 @@ public class SelectTypeDlgTests
 	[Fact]
 	public void FindType_ListsMatchesJumpsAndCloses()
 	{
-		Vee2Net vee2Net = NewVee2Net(new Managed2Vee());
+		Vee2Net vee2Net = NewVee2Net();
 		string name = null, file = null;
-		Drive(dlg =>
+		Drive<DotNetSelectTypeDlg>(dlg =>
 		{
 			int width = dlg.ClientSize.Width;
 			ToolBar bar = Find<ToolBar>(dlg);
@@ -155,7 +97,7 @@ public class SelectTypeDlgTests
 			Find<Button>(dlg, "OK").PerformClick();
 		});
 		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(Program.LayOut(vee2Net, TestFile), null, ref name, ref file);
-		Assert.Null(m_failure);
+		Assert.Null(Failure);
 		Assert.True(chosen);
 		Assert.Equal(typeof(SelTypeSample.Widget.Part).AssemblyQualifiedName, name);
 	}
@@ -163,7 +105,7 @@ public class SelectTypeDlgTests
 	[Fact]
 	public void Tree_PlacesTypesWithKindsAndHidesComInterfacesThatHaveACoClass()
 	{
-		Vee2Net vee2Net = NewVee2Net(new Managed2Vee());
+		Vee2Net vee2Net = NewVee2Net();
 		vee2Net.GetSelectTypeDlg(Program.LayOut(vee2Net, HostFile), null);
 		// A second call, with the find panel never shown, replaces the tree.
 		TreeView tree = Find<TreeView>(vee2Net.GetSelectTypeDlg(Program.LayOut(vee2Net, TestFile), null));
@@ -173,7 +115,7 @@ public class SelectTypeDlgTests
 		Assert.Equal(AssemblyNode.AssemblyImageIndex, an.ImageIndex);
 		Assert.Equal(NamespaceNode.NamespaceImageIndex, Node(tree.Nodes, "Vee2Net.Tests", "SelTypeSample").ImageIndex);
 		// Types without a namespace sit straight under the assembly.
-		Assert.IsType<TypeNode>(Node(tree.Nodes, "Vee2Net.Tests", "HelpRecorder"));
+		Assert.IsType<TypeNode>(Node(tree.Nodes, "Vee2Net.Tests", "SelectTypeDlgTests"));
 		string[] kinds = { "Widget", "Point3", "Shade", "IShape", "Widget.Part", "ShapeClass" };
 		TypeNode[] nodes = kinds.Select(k => (TypeNode)Node(tree.Nodes, "Vee2Net.Tests", "SelTypeSample", k)).ToArray();
 		Assert.Equal(new[] { "class", "struct", "enum", "interface", "class", "class" }, nodes.Select(n => n.Kind));
@@ -186,10 +128,11 @@ public class SelectTypeDlgTests
 	[Fact]
 	public void NamespaceDisablesOk_HelpReachesHost_CancelHandsBackFalse()
 	{
-		HelpRecorder host = new HelpRecorder();
+		Managed2Vee host = new Managed2Vee();
 		Vee2Net vee2Net = NewVee2Net(host);
 		string name = null, file = null;
-		Drive(dlg =>
+		IntPtr handle = IntPtr.Zero;
+		Drive<DotNetSelectTypeDlg>(dlg =>
 		{
 			TreeView tree = Find<TreeView>(dlg);
 			tree.SelectedNode = Node(tree.Nodes, "Vee2Net.Tests", "SelTypeSample");
@@ -199,21 +142,22 @@ public class SelectTypeDlgTests
 			Assert.True(Find<Button>(dlg, "OK").Enabled);
 			Find<Button>(dlg, "Help").PerformClick();
 			Find<Button>(dlg, "Type Help").PerformClick();
+			handle = dlg.Handle;
 			Find<Button>(dlg, "Cancel").PerformClick();
 		});
 		bool chosen = vee2Net.ShowDotNetSelectTypeDlg(Program.LayOut(vee2Net, TestFile), null, ref name, ref file);
-		Assert.Null(m_failure);
+		Assert.Null(Failure);
 		Assert.False(chosen);
 		Assert.Null(name);
-		Assert.Equal(new[] { "net_operations_builder", TestFile + "|T_|SelTypeSample|Shade|" }, host.Calls.Cast<string>());
+		Assert.Equal(new[] { new object[] { "ShowHelp", "net_operations_builder" }, new object[] { "ShowHelp", handle, TestFile, "T_", "SelTypeSample", "Shade", null } }, host.Calls.Cast<object[]>());
 	}
 
 	[Fact]
 	public void SecondGetSelectTypeDlg_RefreshesTreeAndRerunsSearch()
 	{
-		Vee2Net vee2Net = NewVee2Net(new Managed2Vee());
+		Vee2Net vee2Net = NewVee2Net();
 		string name = null, file = null;
-		Drive(dlg =>
+		Drive<DotNetSelectTypeDlg>(dlg =>
 		{
 			Raise(Find<ToolBar>(dlg), "OnButtonClick", new ToolBarButtonClickEventArgs(Find<ToolBar>(dlg).Buttons[1]));
 			Search(dlg, "Managed2Vee");
@@ -225,6 +169,6 @@ public class SelectTypeDlgTests
 			Find<Button>(dlg, "Cancel").PerformClick();
 		});
 		vee2Net.ShowDotNetSelectTypeDlg(Program.LayOut(vee2Net, TestFile), null, ref name, ref file);
-		Assert.Null(m_failure);
+		Assert.Null(Failure);
 	}
 }

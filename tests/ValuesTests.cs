@@ -3,6 +3,7 @@ using System.Collections;
 using System.Runtime.InteropServices;
 using Agilent.Vee.Vee2NetInterop;
 using Xunit;
+using static DialogDriver;
 
 public class ValuesSample
 {
@@ -24,7 +25,7 @@ public class ValuesTests : IDisposable
     Vee2Net m_vee2Net;
     ArrayList m_free = new ArrayList();
 
-    public ValuesTests() { m_vee2Net = new Vee2Net(m_host, typeof(Managed2Vee).Assembly.Location); }
+    public ValuesTests() { m_vee2Net = NewVee2Net(m_host); }
 
     public void Dispose()
     {

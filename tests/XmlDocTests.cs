@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Xunit;
+using static DialogDriver;
 
 /// <summary>A documented   fixture
 /// whose entries the compiler writes into the test assembly's XML file.</summary>
@@ -59,11 +60,7 @@ public class XmlDocTests
 	static readonly string s_xml = Path.ChangeExtension(new Uri(typeof(XmlDocTests).Assembly.CodeBase).LocalPath, ".xml");
 	static readonly Type s_t = typeof(XmlDocFixture);
 
-	static XMLDocParser Parser()
-	{
-		var host = new Agilent.Vee.Vee2NetInterop.Managed2Vee();
-		return new Vee2Net(host, host.GetType().Assembly.Location).GetXMLDocParser();
-	}
+	static XMLDocParser Parser() { return NewVee2Net().GetXMLDocParser(); }
 
 	[Fact]
 	public void HostQueriesAMethodByGCHandle()
