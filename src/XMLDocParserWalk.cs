@@ -8,16 +8,12 @@ public partial class XMLDocParser
 {
 	/// <summary>
 	/// Builds the XPath expression that selects the member's entry in a compiler-made XML
-	/// documentation file, by its documentation ID (T:, M:, P:, F:, E:). With declaringType the
-	/// entry of the member's declaring type is selected instead; with anyOverload the parameter list
-	/// is left out and any entry whose ID starts with the member's name matches. Null for a member
-	/// kind that has no ID.
+	/// documentation file, by its documentation ID (T:, M:, P:, F:, E:; a conversion operator ends
+	/// in ~ and its return type). The two flags are not used: the only caller passes false, false.
+	/// Null for a member kind that has no ID.
 	/// </summary>
 	private StringBuilder BuildQueryExpr(MemberInfo memberInfo, bool declaringType, bool anyOverload)
 	{
-		if (declaringType && memberInfo.DeclaringType != null)
-			memberInfo = memberInfo.DeclaringType;
-
 		string prefix;
 		ParameterInfo[] parameters = null;
 		string name = memberInfo is Type ? TypeId((Type)memberInfo)
@@ -43,28 +39,32 @@ public partial class XMLDocParser
 		else
 			return null;
 
-		StringBuilder sb = new StringBuilder(anyOverload ?
-			"/doc/members/member[starts-with(@name,'" : "/doc/members/member[@name='");
+		StringBuilder sb = new StringBuilder("/doc/members/member[@name='");
 		sb.Append(prefix).Append(name);
-		if (!anyOverload && parameters != null && parameters.Length > 0)
+		if (parameters != null && parameters.Length > 0)
 		{
 			sb.Append('(');
 			for (int i = 0; i < parameters.Length; i++)
 				sb.Append(i > 0 ? "," : "").Append(TypeId(parameters[i].ParameterType));
 			sb.Append(')');
 		}
-		sb.Append(anyOverload ? "')]" : "']");
+		if (memberInfo is MethodInfo && (memberInfo.Name == "op_Implicit" || memberInfo.Name == "op_Explicit"))
+			sb.Append('~').Append(TypeId(((MethodInfo)memberInfo).ReturnType));
+		sb.Append("']");
 		return sb;
 	}
 
 	/// <summary>
 	/// A type's name as documentation IDs write it: nested types joined by '.', by-ref '@',
-	/// arrays '[]', pointers '*', generic arguments in braces, generic parameters `n and ``n.
+	/// arrays '[]' (rank 2 and more '[0:,0:]'), pointers '*', generic arguments in braces, generic
+	/// parameters `n and ``n.
 	/// </summary>
 	private static string TypeId(Type type)
 	{
 		if (type.IsGenericParameter)
 			return (type.DeclaringMethod != null ? "``" : "`") + type.GenericParameterPosition;
+		if (type.IsArray && type.GetArrayRank() > 1)
+			return TypeId(type.GetElementType()) + "[0:" + new StringBuilder().Insert(0, ",0:", type.GetArrayRank() - 1) + "]";
 		if (type.HasElementType)
 			return TypeId(type.GetElementType()) + (type.IsByRef ? "@" : type.IsPointer ? "*" : "[]");
 		if (type.IsGenericType && !type.IsGenericTypeDefinition)

@@ -53,6 +53,12 @@ public class XmlDocFixture
 	public unsafe void Poke(int* p) { }
 
 	public void Undocumented() { }
+
+	/// <summary>Sets the grid.</summary>
+	public void SetGrid(double[,] grid, int[,,] cube) { }
+
+	/// <summary>To a reading.</summary>
+	public static implicit operator double(XmlDocFixture f) { return f.Count; }
 }
 
 public class XmlDocTests
@@ -96,6 +102,8 @@ public class XmlDocTests
 			Tuple.Create((MemberInfo)s_t.GetProperty("Item"), "The item at an index."),
 			Tuple.Create((MemberInfo)s_t.GetField("Field"), "A plain field."),
 			Tuple.Create((MemberInfo)s_t.GetEvent("Changed"), "Raised on change."),
+			Tuple.Create((MemberInfo)s_t.GetMethod("SetGrid"), "Sets the grid."),
+			Tuple.Create((MemberInfo)s_t.GetMethod("op_Implicit"), "To a reading."),
 		};
 		foreach (var c in cases)
 		{
