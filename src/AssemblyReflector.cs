@@ -1556,6 +1556,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 				asm = m_typeLibConverter.ConvertTypeLibToAssembly(typeLib, asmName,
 					TypeLibImporterFlags.None, this, null, null, null, null);
 			}
+			((System.Reflection.Emit.AssemblyBuilder)asm).Save(asmName);
 			m_generatedAssemblyFiles.Add(asmName);
 		}
 
