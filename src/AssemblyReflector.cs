@@ -783,6 +783,9 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 			if ((managedBrowseInfo.Name.EndsWith("_")) == false) {
 				memberInfos.Add(managedBrowseInfo);
 			}
+			else {
+				((GCHandle)pFieldInfo).Free();
+			}
 		}
 		
 		// Get static fields
@@ -1439,13 +1442,13 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 		
 		if (p != null) {
 			// Properties are looked up before fields. Only public instance fields are found here,
-			// because GetField is called without binding flags.
-			return (p.GetValue(dotNetObject, null).ToString());
+			// because GetField is called without binding flags. A null value reads as "".
+			return (Convert.ToString(p.GetValue(dotNetObject, null)));
 		}
 		
 		FieldInfo f = dotNetObject.GetType().GetField(restOfPath);
 		if (f != null) {
-			return (f.GetValue(dotNetObject).ToString());
+			return (Convert.ToString(f.GetValue(dotNetObject)));
 		}
 		
 		return null;
@@ -1537,9 +1540,9 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 		
 		// First, try to just see if this assembly is already loaded
 		try {
-			// An assembly that can already be loaded under the library's simple name is reused
-			// instead of being generated again.
-			asm = Assembly.Load(name);
+			// An assembly that can already be loaded under the name this import gives it (the file
+			// name without .dll) is reused instead of being generated again.
+			asm = Assembly.Load(Path.GetFileNameWithoutExtension(asmName));
 		}
 		catch (Exception) {
 			// Next, convert the TypeLib to an Assembly -- trying first with just safe types

@@ -75,14 +75,17 @@ internal class DelegateBridgeAssemblyGenerator
 			// inside an unsafe block compiled with this option.
 			cp.CompilerOptions = "/unsafe";
 
-			// Every assembly loaded in the current domain is referenced so the generated source
-			// can name the event argument types and the interop types without knowing in advance
-			// where they live.
+			// Every assembly loaded from a file in the current domain is referenced so the generated
+			// source can name the event argument types and the interop types without knowing in
+			// advance where they live. Dynamic and in-memory assemblies have no file to reference.
 			Assembly [] assemblyArray = AppDomain.CurrentDomain.GetAssemblies();
 			
 			for(int i = 0; i < assemblyArray.Length; ++i)
 			{
-				cp.ReferencedAssemblies.Add(assemblyArray[i].Location);
+				if(!assemblyArray[i].IsDynamic && assemblyArray[i].Location.Length > 0)
+				{
+					cp.ReferencedAssemblies.Add(assemblyArray[i].Location);
+				}
 			}
 
 			CompilerResults cr = compiler.CompileAssemblyFromSource(cp, sourceText);
@@ -279,12 +282,13 @@ internal class DelegateBridgeAssemblyGenerator
 				{
 					classText.Append(string.Format("Variant var{0};\n", i));
 					// Each argument is converted into a stack Variant whose address is stored, so
-					// the native side reads and may overwrite it in place.
+					// the native side reads and may overwrite it in place. An out argument is not
+					// assigned yet, so its Variant starts empty.
 					classText.Append(string.Format("userFunctionArgsIntPtr[{0}] = new IntPtr(&var{1});\n", i, i));
 					
 					classText.Append(string.Format(
 						"m_vee2NetEvent.GetNativeVariantForObject({0}, \t\t\t\t\t\t\t\t\t\t\t  userFunctionArgsIntPtr[{1}]);\n", 
-						parameterInfoArray[i].Name,
+						parameterInfoArray[i].IsOut ? "null" : parameterInfoArray[i].Name,
 						i));
 					if(parameterInfoArray[i].IsOut == false && parameterInfoArray[i].ParameterType.IsByRef == false)
 					{

@@ -224,7 +224,8 @@ public class DotNetFindControl : UserControl
 			i++;
 		}
 		
-		// all done
+		// all done; the last match was already listed, so the final report carries no node
+		e.Node = null;
 		e.Done = true;
 		ShowProgress(thread, e);
 	}

@@ -108,6 +108,7 @@ public class IviComFinder : MarshalByRefObject
         // configuration since the last call are seen.
         m_configStore = new IviConfigStoreClass();
         m_configStore.Deserialize(m_configStore.MasterLocation);
+        m_iviComDrivers.Clear();
 
         ///Get all Instruments driver info
         IIviSoftwareModuleCollection softwareModules = null;
@@ -127,8 +128,7 @@ public class IviComFinder : MarshalByRefObject
                 {
                     IviComInfo driverInfo = new IviComInfo(softwareModuleDriver.Prefix, progID,
                             softwareModuleDriver.SupportedInstrumentModels);
-                    // SortedList.Add throws on a duplicate key, so calling this method twice on
-                    // the same instance throws once the first module name comes up again.
+                    // The list is cleared above, so each call lists the store afresh.
                     m_iviComDrivers.Add(softwareModuleDriver.Name, driverInfo);
                 }
             }
@@ -238,8 +238,9 @@ public class IviComFinder : MarshalByRefObject
             string[] supportedModels = iviCominfo.SupportedModels.Split(',');
             for (int j = 0; j < supportedModels.Length; j++)
             {
-                string supportedModel = supportedModels[j];
-                if (lowerName.EndsWith(supportedModel.Trim().ToLower()))
+                // An empty entry (an empty list or a trailing comma) names no model.
+                string supportedModel = supportedModels[j].Trim();
+                if (supportedModel.Length > 0 && lowerName.EndsWith(supportedModel.ToLower()))
                 {
                     matchFound = true;
                     computedIviPrefix = iviCominfo.Prefix;
@@ -293,9 +294,11 @@ public class IviComFinder : MarshalByRefObject
         {
             // A COM class counts as a driver only when it lists the IVI driver category under
             // Implemented Categories.
-            if (clsidKey.OpenSubKey(impCatString + s_iviDrverCatId) != null)
+            RegistryKey catKey = clsidKey.OpenSubKey(impCatString + s_iviDrverCatId);
+            if (catKey != null)
             {
                 driverStatus = true;
+                catKey.Close();
             }
             clsidKey.Close();
         }

@@ -110,14 +110,14 @@ public class PropertyTable : PropertyBag
 			}
 
 			/// <summary>
-			/// Returns true only when a default exists and the current value equals it.
+			/// Returns true only when a default exists and the current value differs from it.
 			/// </summary>
 			public override bool CanResetValue(object component)
 			{
 				PropertySpec spec = (PropertySpec)item;
 				if (spec.DefaultValue == null) 
 					return false;
-				return object.Equals(GetValue(component), spec.DefaultValue);
+				return !object.Equals(GetValue(component), spec.DefaultValue);
 			}
 
 			/// <summary>

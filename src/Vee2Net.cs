@@ -253,8 +253,10 @@ public partial class Vee2Net : System.MarshalByRefObject, System.IDisposable
             terminalDirections = dialog.TerminalDirections;
             terminalTypes = dialog.TerminalTypes;
             terminalShapes = dialog.TerminalShapes;
+            dialog.Dispose();
             return true;
         }
+        dialog.Dispose();
         return false;
     }
 
@@ -590,15 +592,14 @@ public partial class Vee2Net : System.MarshalByRefObject, System.IDisposable
         if (m_controlPropForm == null)
         {
             this.CreateControlPropForm();
+            // Handlers are attached once, with the grid that later showings reuse.
+            m_controlPropGrid.PropertyValueChanged += this.PropGrid_PropertyValueChanged;
+            m_controlPropGrid.SelectedGridItemChanged += this.PropGrid_SelectedGridItemChanged;
+            m_controlPropGrid.Validating += this.PropGrid_Validating;
+            m_controlPropGrid.Enter += this.PropGrid_Enter;
         }
         m_controlPropGrid.SelectedObject = control;
         m_controlPropForm.Text = objectName + " Properties";
-        // Handlers are attached on every call to the same cached grid. Each further showing
-        // therefore adds another copy of each handler.
-        m_controlPropGrid.PropertyValueChanged += this.PropGrid_PropertyValueChanged;
-        m_controlPropGrid.SelectedGridItemChanged += this.PropGrid_SelectedGridItemChanged;
-        m_controlPropGrid.Validating += this.PropGrid_Validating;
-        m_controlPropGrid.Enter += this.PropGrid_Enter;
         m_controlPropForm.ShowDialog();
         // The final size and position are stored in statics, so a form created later opens at the
         // last used size.

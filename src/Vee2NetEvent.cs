@@ -110,12 +110,6 @@ public class Vee2NetEvent : MarshalByRefObject
 
 		/* get the source object from its IUnknown pointer */
 		object sourceObject = Marshal.GetObjectForIUnknown(pUnkSourceObjectIntPtr);
-		
-		/* book keeping */
-		m_sourceTypes.Add(pUnkSourceObjectIntPtr, sourceType);
-		m_sourceObjects.Add(pUnkSourceObjectIntPtr,sourceObject);
-		m_idNPortIntPtrTab.Add(pUnkSourceObjectIntPtr, idNPortIntPtr);
-		m_userFuncNamesTab.Add(pUnkSourceObjectIntPtr, userFuncNames);
 
 		bridgeName = String.Format("VEEGen_{0}", sourceType.FullName);              
 		// One bridge per source type: for example type A.B.C gives class VEEGen_A_B_C, and later
@@ -176,7 +170,11 @@ public class Vee2NetEvent : MarshalByRefObject
 			throw new ApplicationException("Failed to instantiate delegates.", e);
 		}
 
-		/* book keeping */
+		/* book keeping, once the delegates exist, so a failed registration leaves no entries */
+		m_sourceTypes.Add(pUnkSourceObjectIntPtr, sourceType);
+		m_sourceObjects.Add(pUnkSourceObjectIntPtr,sourceObject);
+		m_idNPortIntPtrTab.Add(pUnkSourceObjectIntPtr, idNPortIntPtr);
+		m_userFuncNamesTab.Add(pUnkSourceObjectIntPtr, userFuncNames);
 		m_delegatesTab.Add(pUnkSourceObjectIntPtr, eventDelegates);
 
 		/* finally, at long last, register delegates to events */

@@ -151,9 +151,13 @@ public partial class XMLDocParser : MarshalByRefObject
 			if (temp != null && xPathNavigator != null)
             {        
 				// Both tables are filled together, only when the document and navigator both
-				// exist.
-				m_XPathDocuments.Add(codeBase, temp);
-				m_XPathNavigators.Add(codeBase, xPathNavigator);
+				// exist; one writer at a time, and a query that loaded the same file meanwhile
+				// replaces its entry.
+				lock (m_XPathDocuments)
+				{
+					m_XPathDocuments[codeBase] = temp;
+					m_XPathNavigators[codeBase] = xPathNavigator;
+				}
 			}
 		}
 		return;

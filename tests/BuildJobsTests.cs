@@ -356,6 +356,7 @@ public class BuildJobsTests
         Assert.Equal("2.25", reflector.GetValueFromDotNetObject(unk, "Scale", "."));
         Assert.Equal(gauge.ToString(), reflector.GetValueFromDotNetObject(unk, "", "."));
         Assert.Null(reflector.GetValueFromDotNetObject(unk, "Nothing", "."));
+        Assert.Equal("", reflector.GetValueFromDotNetObject(Unk(new BuildFixtures.Dial()), "Partner", "."));
 
         Assert.Equal(new[] { "Red", "Green" }, reflector.GetEnumNames(Unk(shade), null));
         Assert.Equal(new[] { "Red", "Green" }, reflector.GetEnumNames(unk, "Color"));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using Agilent.Vee.Vee2NetInterop;
@@ -65,6 +66,27 @@ public class EditMemberDlgTests
         Assert.False(r.Nop);
         Assert.Equal(new[] { "Result = EditFixtures.Calc.Add(3, b);" }, r.Code.ToArray());
         Assert.Equal("b In Int32 Scalar; Result Out Int32 Scalar; ", r.Terminals());
+    }
+
+    [Fact]
+    public void ChangedParameterCanBeResetToItsStartingValue()
+    {
+        Drive<DotNetEditMemberDlg>(dialog =>
+        {
+            PropertyTable table = (PropertyTable)Find<PropertyGrid>(dialog).SelectedObject;
+            PropertyDescriptorCollection specs = TypeDescriptor.GetProperties(table);
+            table["a"] = "3";
+            Assert.True(specs["a"].CanResetValue(table));
+            Assert.False(specs["b"].CanResetValue(table));
+            specs["a"].ResetValue(table);
+            Find<Button>(dialog, "OK").PerformClick();
+        });
+        bool nop = false;
+        ArrayList code = null, names = null, dirs = null, types = null, shapes = null;
+        Assert.True(NewVee2Net().ShowDotNetEditMemberDlg(typeof(EditFixtures.Calc).AssemblyQualifiedName, null, "Int32 Add(Int32, Int32)", null, "", null, false, false, false, true,
+            ref nop, ref code, ref names, ref dirs, ref types, ref shapes, null));
+        Assert.Null(Failure);
+        Assert.Equal(new[] { "Result = EditFixtures.Calc.Add(a, b);" }, code.ToArray());
     }
 
     [Theory]

@@ -14,6 +14,14 @@ public class EventSource
     public void RaiseMoved(int x, string name) { if (Moved != null) Moved(x, name); }
 }
 
+public delegate void AskHandler(out string answer);
+
+public class AskingSource
+{
+    public event AskHandler Asked;
+    public string Ask() { string answer = "unset"; if (Asked != null) Asked(out answer); return answer; }
+}
+
 public class OtherEventSource
 {
     public event MovedHandler Moved;
@@ -84,5 +92,18 @@ public class EventTests
         Assert.Equal(2, m_host.Calls.Count);
         Assert.False(m_events.RemoveFromEvent(Marshal.GetIUnknownForObject(second)));
         Assert.False(m_events.AddToEvent(IntPtr.Zero, Marshal.GetIUnknownForObject(second), IntPtr.Zero, new string[0]));
+    }
+
+    [Fact]
+    public void Bridge_CompilesForOutParametersBesideADynamicAssembly()
+    {
+        System.Reflection.Emit.AssemblyBuilder.DefineDynamicAssembly(new System.Reflection.AssemblyName("Dynamic"), System.Reflection.Emit.AssemblyBuilderAccess.Run);
+        AskingSource source = new AskingSource();
+        Assert.True(Add(source, 7, "uf_Asked"));
+        // The out slot goes empty and by reference; the host wrote nothing back, so it reads null.
+        Assert.Null(source.Ask());
+        Assert.Equal(new object[] { null }, Call(0)[3]);
+        Assert.Equal(new short[] { 0 }, Call(0)[4]);
+        Assert.Equal(new int[] { 1 }, Call(0)[5]);
     }
 }

@@ -91,6 +91,10 @@ public class SelectTypeDlgTests
 			list.Items.Cast<ListViewItem>().First(i => i.Text == "Widget.Part").Selected = true;
 			Raise(list, "OnDoubleClick", EventArgs.Empty);
 			Assert.Equal("Widget.Part", Find<TreeView>(dlg).SelectedNode.Text);
+			// A match straight under the assembly, found last, is listed once.
+			TypeNode last = (TypeNode)Node(Find<TreeView>(dlg).Nodes, "Vee2Net.Tests").LastNode;
+			Search(dlg, last.Text);
+			Assert.Single(Rows(dlg), last.Text + "| |Vee2Net.Tests");
 			Find<Button>(Find<DotNetFindControl>(dlg), "").PerformClick();
 			Assert.Null(Find<DotNetFindControl>(dlg));
 			Assert.Equal(width, dlg.ClientSize.Width);
