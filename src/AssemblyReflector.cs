@@ -505,7 +505,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 				if (editorBrowsableOnly) {
 					tempAttributes = constructorInfos[j].GetCustomAttributes(typeof(EditorBrowsableAttribute), false);
 					if (tempAttributes.Length > 0) {
-						if ((EditorBrowsableState)((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
+						if (((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
 							continue;
 						}
 					}
@@ -551,7 +551,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 			if (editorBrowsableOnly) {
 				tempAttributes = methodInfos[i].GetCustomAttributes(typeof(EditorBrowsableAttribute), false);
 				if (tempAttributes.Length > 0) {
-					if ((EditorBrowsableState)((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
+					if (((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
 						continue;
 					}
 				}
@@ -594,7 +594,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 			if (editorBrowsableOnly) {
 				tempAttributes = methodInfos[i].GetCustomAttributes(typeof(EditorBrowsableAttribute), false);
 				if (tempAttributes.Length > 0) {
-					if ((EditorBrowsableState)((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
+					if (((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
 						continue;
 					}
 				}
@@ -636,7 +636,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 			if (editorBrowsableOnly) {
 				tempAttributes = propertyInfos[i].GetCustomAttributes(typeof(EditorBrowsableAttribute), false);
 				if (tempAttributes.Length > 0) {
-					if ((EditorBrowsableState)((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
+					if (((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
 						continue;
 					}
 				}
@@ -680,7 +680,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 			if (editorBrowsableOnly) {
 				tempAttributes = propertyInfos[i].GetCustomAttributes(typeof(EditorBrowsableAttribute), false);
 				if (tempAttributes.Length > 0) {
-					if ((EditorBrowsableState)((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
+					if (((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
 						continue;
 					}
 				}
@@ -724,7 +724,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 			if (editorBrowsableOnly) {
 				tempAttributes = eventInfos[i].GetCustomAttributes(typeof(EditorBrowsableAttribute), false);
 				if (tempAttributes.Length > 0) {
-					if ((EditorBrowsableState)((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
+					if (((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
 						continue;
 					}
 				}
@@ -761,7 +761,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 			if (editorBrowsableOnly) {
 				tempAttributes = fieldInfos[i].GetCustomAttributes(typeof(EditorBrowsableAttribute), false);
 				if (tempAttributes.Length > 0) {
-					if ((EditorBrowsableState)((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
+					if (((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
 						continue;
 					}
 				}
@@ -809,7 +809,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 			if (editorBrowsableOnly) {
 				tempAttributes = fieldInfos[i].GetCustomAttributes(typeof(EditorBrowsableAttribute), false);
 				if (tempAttributes.Length > 0) {
-					if ((EditorBrowsableState)((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
+					if (((EditorBrowsableAttribute)tempAttributes[0]).State == EditorBrowsableState.Never) {
 						continue;
 					}
 				}
@@ -1251,7 +1251,7 @@ public class AssemblyReflector : MarshalByRefObject, ITypeLibImporterNotifySink 
 				ParameterInfo[] pinfos = eventInfo.EventHandlerType.GetMethod("Invoke").GetParameters();
 				StringCollection stringCollection = new StringCollection();
 				for (int i=0; i < pinfos.Length; i++) {
-					ParameterInfo pInfo = (ParameterInfo)pinfos[i];
+					ParameterInfo pInfo = pinfos[i];
 					// Each entry is "AssemblySimpleName,TypeName", for example
 					// "mscorlib,System.Int32".
 					stringCollection.Add(pInfo.ParameterType.Assembly.GetName().Name + "," + pInfo.ParameterType.ToString());

@@ -139,7 +139,7 @@ public class DotNetFindControl : UserControl
 		
 		// BeginInvoke posts Find to this control's UI thread, so the search runs there and
 		// InvokeRequired is false in ShowProgress; results are added inline.
-		IAsyncResult r = (IAsyncResult) BeginInvoke(
+		BeginInvoke(
 								new FindDelegate(this.Find),
 								new object[]{m_nodes, m_textBox.Text});
 	}
@@ -161,12 +161,12 @@ public class DotNetFindControl : UserControl
 			// count ticks once per visited node at every level, so it tracks the same scale as
 			// TotalNodes used for the progress maximum.
 			count++;
-			TreeNode node = (TreeNode) nodes[i];
+			TreeNode node = nodes[i];
 			int j = 0;
 			while(j < node.Nodes.Count)
 			{
 				count++;
-				TreeNode n = (TreeNode) node.Nodes[j];
+				TreeNode n = node.Nodes[j];
 
 				// A second-level node is either a type directly under an assembly or a namespace
 				// whose children are searched one level further.
@@ -453,7 +453,7 @@ public class DotNetFindControl : UserControl
 			if (m_captionForePen == null)
 			{
 				Color color = Color.FromKnownColor(KnownColor.ActiveCaptionText);
-				m_captionForePen = new Pen(color, (float) 1);
+				m_captionForePen = new Pen(color, 1);
 			}
 			return m_captionForePen;
 		}
@@ -466,7 +466,7 @@ public class DotNetFindControl : UserControl
 			if (m_captionBackPen == null)
 			{
 				Color color = Color.FromKnownColor(KnownColor.ActiveCaption);
-				m_captionBackPen = new Pen(color, (float) 1);
+				m_captionBackPen = new Pen(color, 1);
 			}
 			return m_captionBackPen;
 		}

@@ -92,24 +92,19 @@ public partial class DotNetSelectTypeDlg : System.Windows.Forms.Form
 			int lastIndex = typeName.LastIndexOf('.');
 			if(lastIndex >= 0)   // type belongs to a namespace
 			{
-				string typeNamespace = string.Copy(typeName);
-				typeNamespace = typeNamespace.Substring(0,lastIndex);
+				string typeNamespace = typeName.Substring(0,lastIndex);
 				if( string.Compare(typeNamespace, nspace, true) == 0 ) 
 				{
 					typeFromNamespace = true;
-					string pptr = typeName.Substring(lastIndex+1);
-					pSimpleName = pptr ;
 					// convert the decoration for nested type to c++
-					pSimpleName = pptr.Replace("+", ".");
+					pSimpleName = typeName.Substring(lastIndex+1).Replace("+", ".");
 				}
 			}
 			else // type doesn't belong to a namespace
 			{
 				isNamespaceless = true;
-				string pptr = string.Copy(typeName);
-				pSimpleName = pptr ;
 				// convert the decoration for nested type to c++
-				pSimpleName = pptr.Replace("+", ".");
+				pSimpleName = typeName.Replace("+", ".");
 			}
 		}
 		return typeFromNamespace;
@@ -158,11 +153,9 @@ public partial class DotNetSelectTypeDlg : System.Windows.Forms.Form
 			this.Controls.Add(m_tBar);
 			this.ResumeLayout();
 
-			Size t;
 			// The window grows by 350 so the tree keeps its width beside the new find panel;
 			// FindCloseButton_Clicked shrinks it by the find control's actual width.
-			t = new System.Drawing.Size( this.ClientSize.Width + 350,this.ClientSize.Height);
-			this.ClientSize = t;
+			this.ClientSize = new System.Drawing.Size( this.ClientSize.Width + 350,this.ClientSize.Height);
 		}
 		m_findControl.MoveFocusToSearchBox();
 	}
@@ -172,7 +165,6 @@ public partial class DotNetSelectTypeDlg : System.Windows.Forms.Form
 	{
 		System.Windows.Forms.ToolBarButton toolBarButton;
 		System.Windows.Forms.ToolBarButton toolBarSeparator;
-		DotNetFindControl findControl;
 
 		// If any step of construction throws, the finally block disposes the form so its window
 		// resources are not left behind.
@@ -275,9 +267,8 @@ public partial class DotNetSelectTypeDlg : System.Windows.Forms.Form
 
 
 			//find panel
-			findControl = new DotNetFindControl(m_treeView,images);
-			findControl.Dock = DockStyle.Fill;
-			m_findControl = findControl;
+			m_findControl = new DotNetFindControl(m_treeView,images);
+			m_findControl.Dock = DockStyle.Fill;
 
 
 			m_panel.Controls.Add(m_treeView);
@@ -543,9 +534,7 @@ public partial class DotNetSelectTypeDlg : System.Windows.Forms.Form
 		this.Controls.Remove(m_mainSplitter);
 		this.Controls.Remove(m_findControl);
 
-		Size t;
-		t = new System.Drawing.Size( this.ClientSize.Width - m_findControl.Width,this.ClientSize.Height);
-		this.ClientSize = t;	
+		this.ClientSize = new System.Drawing.Size( this.ClientSize.Width - m_findControl.Width,this.ClientSize.Height);
 
 	}
 
@@ -569,10 +558,9 @@ public partial class DotNetSelectTypeDlg : System.Windows.Forms.Form
 	{
 		base.OnSizeChanged(e);
 		int panelWidth;
-		Panel p = m_mainPanel;
-		if(p != null)
+		if(m_mainPanel != null)
 		{
-			panelWidth = p.Width;
+			panelWidth = m_mainPanel.Width;
 			// With no find panel, the main panel fills the client width minus a 10 pixel margin;
 			// with the panel shown it keeps its width.
 			if( !(this.Controls.Contains(m_findControl)) )
@@ -585,9 +573,7 @@ public partial class DotNetSelectTypeDlg : System.Windows.Forms.Form
 				panelWidth = 268;
 			}
 
-			Size t1;
-			t1 = new System.Drawing.Size (panelWidth, m_mainPanel.Height);
-			m_mainPanel.Size = t1;
+			m_mainPanel.Size = new System.Drawing.Size (panelWidth, m_mainPanel.Height);
 		}
 	}	// OnSizeChanged
 

@@ -377,7 +377,7 @@ public partial class Vee2Net : System.MarshalByRefObject, System.IDisposable
         int count = assemblyNames.Count;
         for (int index = 0; index < count; index++)
         {
-            type = System.Type.GetType(namespacedClassType + ", " + (string)assemblyNames[index], false, true);
+            type = System.Type.GetType(namespacedClassType + ", " + assemblyNames[index], false, true);
             if (type != null)
             {
                 break;

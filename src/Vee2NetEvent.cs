@@ -96,7 +96,6 @@ public class Vee2NetEvent : MarshalByRefObject
 		string bridgeName;
 		int eventIdx;
 		Delegate [] eventDelegates;
-		bool retVal = true;
 
 		// A zero handle is rejected before the GCHandle conversion, which would otherwise fail.
 		if(pType == IntPtr.Zero)
@@ -190,7 +189,7 @@ public class Vee2NetEvent : MarshalByRefObject
 
 			}while(++eventIdx < (eventDelegates.Length));
 		}
-		return retVal;
+		return true;
 	}
     
 	//*************************************************************
@@ -337,7 +336,7 @@ public class Vee2NetEvent : MarshalByRefObject
 		{
 			do
 			{
-				string funcName = "DelegateFunc_" + (string)eventNames[i];
+				string funcName = "DelegateFunc_" + eventNames[i];
 
 				// The method name must match the DelegateFunc_<event> names emitted by the
 				// generator.

@@ -107,10 +107,7 @@ public partial class XMLDocParser : MarshalByRefObject
     /// </summary>
     public String Query(string xmlFileCodeBase, IntPtr pMemberInfo)
     {
-        MemberInfo mi = null;
-        GCHandle gch = (GCHandle)pMemberInfo;
-        mi = (MemberInfo)gch.Target;
-        return Query(xmlFileCodeBase, mi);
+        return Query(xmlFileCodeBase, (MemberInfo)((GCHandle)pMemberInfo).Target);
     }
 
     private static bool firstParam = true;
@@ -130,32 +127,26 @@ public partial class XMLDocParser : MarshalByRefObject
 		}
 		else
 		{
-			System.Xml.XPath.XPathDocument tempDoc;
 			try
 			{
-				xPathDocument = tempDoc = 
-					new XPathDocument(codeBase);
-				if(tempDoc != null)
-				{
-					// use CreateNavigator method of XPathDocument class
-					// for creating XPathNavigator object
-					xPathNavigator = tempDoc.CreateNavigator();
-				}
+				xPathDocument = new XPathDocument(codeBase);
+				// use CreateNavigator method of XPathDocument class
+				// for creating XPathNavigator object
+				xPathNavigator = xPathDocument.CreateNavigator();
 			}
 			catch (Exception)
 			{
 				throw;
 			}
 			
-			XPathDocument temp = xPathDocument as XPathDocument;
-			if (temp != null && xPathNavigator != null)
+			if (xPathDocument != null && xPathNavigator != null)
             {        
 				// Both tables are filled together, only when the document and navigator both
 				// exist; one writer at a time, and a query that loaded the same file meanwhile
 				// replaces its entry.
 				lock (m_XPathDocuments)
 				{
-					m_XPathDocuments[codeBase] = temp;
+					m_XPathDocuments[codeBase] = xPathDocument;
 					m_XPathNavigators[codeBase] = xPathNavigator;
 				}
 			}
