@@ -6,7 +6,7 @@ using System.Windows.Forms;
 /// arguments.
 /// </summary>
 [Serializable]
-public delegate void ShowProgressHandler(object sener, ShowProgressArgs e);
+public delegate void ShowProgressHandler(object sender, ShowProgressArgs e);
 
 [Serializable]
 public delegate void FindDelegate(TreeNodeCollection nodes, string findText);

@@ -33,7 +33,7 @@ public class DotNetSelectMemberDlg : System.Windows.Forms.Form
 	private TextBox m_textBox;
 	private Splitter m_splitter;
 	private Panel m_panel;
-	private Panel m_panel1;
+	private Panel m_buttonPanel;
 	private Button m_OK;
 	private Button m_cancel;
 	private Button m_help;
@@ -107,9 +107,9 @@ public class DotNetSelectMemberDlg : System.Windows.Forms.Form
 			m_panel = new Panel();
 			m_panel.Dock = DockStyle.Fill ;
 
-			m_panel1 = new Panel();
-			m_panel1.Dock = DockStyle.Bottom ;
-			m_panel1.Size = new System.Drawing.Size(360,40);
+			m_buttonPanel = new Panel();
+			m_buttonPanel.Dock = DockStyle.Bottom ;
+			m_buttonPanel.Size = new System.Drawing.Size(360,40);
 
 			m_OK.Location = new System.Drawing.Point(16,10);
 			m_OK.TabIndex = 1 ;
@@ -128,12 +128,12 @@ public class DotNetSelectMemberDlg : System.Windows.Forms.Form
 			m_panel.Controls.Add(m_splitter);
 			m_panel.Controls.Add(m_textBox);
 
-			m_panel1.Controls.Add(m_OK);
-			m_panel1.Controls.Add(m_cancel);
-			m_panel1.Controls.Add(m_help);
+			m_buttonPanel.Controls.Add(m_OK);
+			m_buttonPanel.Controls.Add(m_cancel);
+			m_buttonPanel.Controls.Add(m_help);
 
 			this.Controls.Add(m_panel);
-			this.Controls.Add(m_panel1);
+			this.Controls.Add(m_buttonPanel);
 
 			m_vee2Net = vee2Net;
 			m_reflector = vee2Net.GetAssemblyReflector();

@@ -21,7 +21,7 @@ public partial class DotNetSelectTypeDlg : System.Windows.Forms.Form
 	private Splitter m_splitter;
 	private Splitter m_mainSplitter;
 	private Panel m_panel;
-	private Panel m_panel1;
+	private Panel m_buttonPanel;
 	private Panel m_mainPanel;
 	private Button m_OK;
 	private Button m_cancel;
@@ -220,9 +220,9 @@ public partial class DotNetSelectTypeDlg : System.Windows.Forms.Form
 			m_panel = new Panel();
 			m_panel.Dock = DockStyle.Fill ;
 		
-			m_panel1 = new Panel();
-			m_panel1.Dock = DockStyle.Bottom ;
-			m_panel1.Size = new System.Drawing.Size(360,40);
+			m_buttonPanel = new Panel();
+			m_buttonPanel.Dock = DockStyle.Bottom ;
+			m_buttonPanel.Size = new System.Drawing.Size(360,40);
 
 			m_mainPanel = new Panel( );
 			m_mainPanel.Dock = DockStyle.Left ;
@@ -276,11 +276,11 @@ public partial class DotNetSelectTypeDlg : System.Windows.Forms.Form
 			m_panel.Controls.Add(m_textBox);
 
 			m_mainPanel.Controls.Add(m_panel);
-			m_panel1.Controls.Add(m_OK);
-			m_panel1.Controls.Add(m_cancel);
-			m_panel1.Controls.Add(m_help);
-			m_panel1.Controls.Add(m_typeHelp);
-			m_mainPanel.Controls.Add(m_panel1);
+			m_buttonPanel.Controls.Add(m_OK);
+			m_buttonPanel.Controls.Add(m_cancel);
+			m_buttonPanel.Controls.Add(m_help);
+			m_buttonPanel.Controls.Add(m_typeHelp);
+			m_mainPanel.Controls.Add(m_buttonPanel);
 
 
 			this.Controls.Add(m_mainPanel);

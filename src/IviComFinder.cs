@@ -140,7 +140,7 @@ public class IviComFinder : MarshalByRefObject
         IIviDriverSession driverSession = null;
         string iviPrefix;
         string softwareModuleName;
-        IviComInfo driverInfo1;
+        IviComInfo sessionDriverInfo;
         /// add the specific session names to the driver list
         if (driverSessions != null)
         {
@@ -156,10 +156,10 @@ public class IviComFinder : MarshalByRefObject
                     // above.
                     if (m_iviComDrivers[softwareModuleName] != null)
                     {
-                        driverInfo1 = new IviComInfo(iviPrefix, driverSession.SoftwareModule.ProgID, driverSession.SoftwareModule.SupportedInstrumentModels);
+                        sessionDriverInfo = new IviComInfo(iviPrefix, driverSession.SoftwareModule.ProgID, driverSession.SoftwareModule.SupportedInstrumentModels);
                         // The suffix keeps session names apart from module names in the same list;
                         // GetIOResourceDescriptor strips it again.
-                        m_iviComDrivers.Add(driverSession.Name + " - Session Name", driverInfo1);
+                        m_iviComDrivers.Add(driverSession.Name + " - Session Name", sessionDriverInfo);
                     }
                 }
             }
@@ -294,7 +294,7 @@ public class IviComFinder : MarshalByRefObject
         {
             // A COM class counts as a driver only when it lists the IVI driver category under
             // Implemented Categories.
-            RegistryKey catKey = clsidKey.OpenSubKey(impCatString + s_iviDrverCatId);
+            RegistryKey catKey = clsidKey.OpenSubKey(impCatString + s_iviDriverCatId);
             if (catKey != null)
             {
                 driverStatus = true;
@@ -398,7 +398,7 @@ public class IviComFinder : MarshalByRefObject
         return retval;
     }
 
-    static private string s_iviDrverCatId = "{47ED5152-A398-11D4-BA58-000064657374}";
+    static private string s_iviDriverCatId = "{47ED5152-A398-11D4-BA58-000064657374}";
 
     static BindingFlags s_getPropertyFlags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.GetProperty;
     static BindingFlags s_invokeMethodFlags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod;

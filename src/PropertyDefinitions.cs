@@ -52,7 +52,7 @@ public class PropertyTable : PropertyBag
 		public override void OnGetValue(PropertySpecEventArgs e)
 		{
 			e.Value = propValues[e.Property.Name];
-			raise_GetValue(this, e);
+			RaiseGetValue(this, e);
 		}
 
 		/// <summary>
@@ -61,7 +61,7 @@ public class PropertyTable : PropertyBag
 		public override	void OnSetValue(PropertySpecEventArgs e)
 		{
 			propValues[e.Property.Name] = e.Value;
-			raise_SetValue(this, e);
+			RaiseSetValue(this, e);
 		}
 	}
 
@@ -261,13 +261,13 @@ public class PropertyBag : ICustomTypeDescriptor
 		get {return m_properties;}
 	}
 
-	protected void raise_GetValue(object sender, PropertySpecEventArgs e)
+	protected void RaiseGetValue(object sender, PropertySpecEventArgs e)
 	{
 		if (GetValue != null)
 			GetValue(sender, e);
 	}
 
-	protected void raise_SetValue(object sender, PropertySpecEventArgs e)
+	protected void RaiseSetValue(object sender, PropertySpecEventArgs e)
 	{
 		if (SetValue != null)
 			SetValue(sender, e);
@@ -275,12 +275,12 @@ public class PropertyBag : ICustomTypeDescriptor
 
 	public virtual void OnGetValue(PropertySpecEventArgs e)
 	{
-		raise_GetValue(this, e);
+		RaiseGetValue(this, e);
 	}
 
 	public virtual void OnSetValue(PropertySpecEventArgs e)
 	{
-		raise_SetValue(this, e);
+		RaiseSetValue(this, e);
 	}
 
 	public PropertyDescriptorCollection GetProperties(Attribute[] attributes)
