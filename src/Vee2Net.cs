@@ -1044,7 +1044,7 @@ public partial class Vee2Net : System.MarshalByRefObject, System.IDisposable
         // on 1 Jan 0001. An input of 172801 gives 00:00:01 on that day. Inputs below 172800 give
         // negative ticks, which DateTime rejects. Fractional seconds are rounded by Convert to
         // long before the offset is applied.
-        return new System.DateTime((seconds - 172800L) * 10000000L);
+        return new System.DateTime((seconds - 2L * m_secondsPerDay) * System.TimeSpan.TicksPerSecond);
     }
 
     private void CreateControlPropForm()
@@ -1197,7 +1197,7 @@ public partial class Vee2Net : System.MarshalByRefObject, System.IDisposable
 
     static Vee2Net()
     {
-        Vee2Net.m_secondsPerDay = 0x15180;
+        Vee2Net.m_secondsPerDay = 86400;
         // Binding ignores case and sees only public members. Instance or static binding is chosen
         // by whether a target object exists.
         Vee2Net.m_instanceBindingFlags = System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public;
