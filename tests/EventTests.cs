@@ -28,7 +28,7 @@ public class OtherEventSource
     public void RaiseMoved(int x, string name) { if (Moved != null) Moved(x, name); }
 }
 
-/// <summary>Job 19: events call back into the host through a bridge compiled in memory.</summary>
+/// <summary>Events call back into the host through a bridge compiled in memory.</summary>
 public class EventTests
 {
     Managed2Vee m_host = new Managed2Vee();

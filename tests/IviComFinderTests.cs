@@ -11,7 +11,7 @@ public interface IVeeScope { }
 public class ScopeDriver : IVeeScope { }
 
 /// <summary>
-/// Job 20, the IVI-COM driver finder, against a configuration store in a temporary IVI root folder that
+/// The IVI-COM driver finder, against a configuration store in a temporary IVI root folder that
 /// HKLM\Software\IVI\IviStandardRootDir names for the time of each test.
 /// </summary>
 public class IviComFinderTests : IDisposable

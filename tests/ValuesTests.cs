@@ -18,7 +18,7 @@ public class ValuesSample
     public static string Hello(string s) { return "hi " + s; }
 }
 
-/// <summary>Jobs 2, 7, 8 and 10: help, CreateInstance, InvokeMember and ConvertToClrType with native VARIANTs.</summary>
+/// <summary>Help, CreateInstance, InvokeMember and ConvertToClrType with native VARIANTs.</summary>
 public class ValuesTests : IDisposable
 {
     Managed2Vee m_host = new Managed2Vee();

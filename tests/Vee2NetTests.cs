@@ -10,7 +10,7 @@ using Agilent.Vee.Vee2NetInterop;
 using Xunit;
 using static DialogDriver;
 
-namespace BuildFixtures
+namespace Vee2NetFixtures
 {
     public enum Shade { Red = 2, Green = 5 }
 
@@ -42,9 +42,9 @@ namespace BuildFixtures
     }
 }
 
-public class BuildJobsTests
+public class Vee2NetTests
 {
-    static readonly string TestDll = typeof(BuildJobsTests).Assembly.Location;
+    static readonly string TestDll = typeof(Vee2NetTests).Assembly.Location;
 
     static IntPtr Unk(object o) { return Marshal.GetIUnknownForObject(o); }
     static IntPtr Handle(object o) { return GCHandle.ToIntPtr(GCHandle.Alloc(o)); }
@@ -90,15 +90,15 @@ public class BuildJobsTests
     public void TypesAreLoadedAndNamed()
     {
         Vee2Net vee2Net = NewVee2Net();
-        string assemblyName = typeof(BuildFixtures.Gauge).Assembly.GetName().Name;
-        IntPtr typeUnk = vee2Net.LoadType("buildfixtures.gauge", new ArrayList { "mscorlib", assemblyName });
-        Assert.Same(typeof(BuildFixtures.Gauge), Marshal.GetObjectForIUnknown(typeUnk));
-        Assert.Throws<TypeLoadException>(() => vee2Net.LoadType("BuildFixtures.Gauge", new ArrayList()));
+        string assemblyName = typeof(Vee2NetFixtures.Gauge).Assembly.GetName().Name;
+        IntPtr typeUnk = vee2Net.LoadType("vee2netfixtures.gauge", new ArrayList { "mscorlib", assemblyName });
+        Assert.Same(typeof(Vee2NetFixtures.Gauge), Marshal.GetObjectForIUnknown(typeUnk));
+        Assert.Throws<TypeLoadException>(() => vee2Net.LoadType("Vee2NetFixtures.Gauge", new ArrayList()));
 
         Assert.Same(typeof(int), Marshal.GetObjectForIUnknown(vee2Net.GetIUnknownFromType(Handle(typeof(int)))));
         Assert.Equal(typeof(int).AssemblyQualifiedName, vee2Net.GetAssemblyQualifiedName("system.int32"));
         Assert.Null(vee2Net.GetAssemblyQualifiedName("No.Such.Type"));
-        Assert.Equal(typeof(BuildFixtures.Gauge).AssemblyQualifiedName, vee2Net.GetAssemblyQualifiedNameFromIUnknown(Unk(new BuildFixtures.Gauge())));
+        Assert.Equal(typeof(Vee2NetFixtures.Gauge).AssemblyQualifiedName, vee2Net.GetAssemblyQualifiedNameFromIUnknown(Unk(new Vee2NetFixtures.Gauge())));
         Assert.Null(vee2Net.GetAssemblyQualifiedNameFromIUnknown(IntPtr.Zero));
     }
 
@@ -109,7 +109,7 @@ public class BuildJobsTests
         IntPtr container = vee2Net.CreateContainerControl();
         Panel panel = (Panel)Marshal.GetObjectForIUnknown(container);
         panel.Size = new Size(120, 80);
-        BuildFixtures.Knob knob = new BuildFixtures.Knob();
+        Vee2NetFixtures.Knob knob = new Vee2NetFixtures.Knob();
         IntPtr control = Unk(knob);
 
         Assert.True(vee2Net.AddControlToContainer(container, control));
@@ -139,7 +139,7 @@ public class BuildJobsTests
     public void PropertyDialogWarnsOfUnsavedPropertiesAndReportsEdits()
     {
         Vee2Net vee2Net = NewVee2Net();
-        BuildFixtures.Dial dial = new BuildFixtures.Dial();
+        Vee2NetFixtures.Dial dial = new Vee2NetFixtures.Dial();
         PropertyGrid grid = null;
         string caution = null;
         Drive<Form>(dialog =>
@@ -191,7 +191,7 @@ public class BuildJobsTests
     public unsafe void EmbeddedPropertyGridShowsTheObject()
     {
         Vee2Net vee2Net = NewVee2Net();
-        BuildFixtures.Gauge gauge = new BuildFixtures.Gauge();
+        Vee2NetFixtures.Gauge gauge = new Vee2NetFixtures.Gauge();
         IntPtr window;
         IntPtr handle = vee2Net.GetPropertyGrid(&window, Unk(gauge), 5, 6, 200, 300);
         PropertyGrid grid = (PropertyGrid)GCHandle.FromIntPtr(handle).Target;
@@ -205,8 +205,8 @@ public class BuildJobsTests
     public void ComObjectIsCheckedAgainstAnInterface()
     {
         Vee2Net vee2Net = NewVee2Net();
-        IntPtr gauge = Unk(new BuildFixtures.Gauge());
-        Assert.True(vee2Net.CastComObjToDotNetObj(gauge, Handle(typeof(BuildFixtures.IGauge))));
+        IntPtr gauge = Unk(new Vee2NetFixtures.Gauge());
+        Assert.True(vee2Net.CastComObjToDotNetObj(gauge, Handle(typeof(Vee2NetFixtures.IGauge))));
     }
 
     [Fact]
@@ -223,7 +223,7 @@ public class BuildJobsTests
         Assert.Contains(folder.Cast<ManagedAssemblyInfo>(), i => i.Name == "Managed2Vee");
         Assert.DoesNotContain(folder.Cast<ManagedAssemblyInfo>(), i => i.Name.StartsWith("Vee2Net"));
 
-        string displayName = typeof(BuildJobsTests).Assembly.FullName;
+        string displayName = typeof(Vee2NetTests).Assembly.FullName;
         ManagedAssemblyInfo[] references = reflector.QueryBasicReferencedAssemblyInfos(displayName, false);
         ManagedAssemblyInfo[] iviReferences = reflector.QueryBasicReferencedAssemblyInfos(displayName, true);
         Assert.Contains(references, i => i.Name == "Vee2Net");
@@ -233,15 +233,15 @@ public class BuildJobsTests
 
         reflector.LoadAssembly(displayName, TestDll);
         ManagedAssemblyInfo advanced = reflector.QueryAdvancedAssemblyInfo(displayName, TestDll);
-        Assert.Contains("BuildFixtures", advanced.Namespaces.Cast<string>());
-        Assert.Equal(TypeKind.Enum, Info(advanced, "BuildFixtures.Shade").TypeKind);
-        Assert.Equal(TypeKind.Interface, Info(advanced, "BuildFixtures.IGauge").TypeKind);
-        ManagedTypeInfo gauge = Info(advanced, "BuildFixtures.Gauge");
+        Assert.Contains("Vee2NetFixtures", advanced.Namespaces.Cast<string>());
+        Assert.Equal(TypeKind.Enum, Info(advanced, "Vee2NetFixtures.Shade").TypeKind);
+        Assert.Equal(TypeKind.Interface, Info(advanced, "Vee2NetFixtures.IGauge").TypeKind);
+        ManagedTypeInfo gauge = Info(advanced, "Vee2NetFixtures.Gauge");
         Assert.Equal(TypeKind.Class, gauge.TypeKind);
-        Assert.Same(typeof(BuildFixtures.Gauge), GCHandle.FromIntPtr(gauge.Type).Target);
+        Assert.Same(typeof(Vee2NetFixtures.Gauge), GCHandle.FromIntPtr(gauge.Type).Target);
         Assert.False(gauge.ClassInfo.IsControl);
         Assert.Equal(new[] { "Changed" }, gauge.ClassInfo.EventNames);
-        Assert.True(Info(advanced, "BuildFixtures.Knob").ClassInfo.IsControl);
+        Assert.True(Info(advanced, "Vee2NetFixtures.Knob").ClassInfo.IsControl);
     }
 
     static ManagedTypeInfo Info(ManagedAssemblyInfo assemblyInfo, string name)
@@ -274,7 +274,7 @@ public class BuildJobsTests
     public void MembersAreBrowsedAndDescribedInTheHostsWords()
     {
         AssemblyReflector reflector = NewVee2Net().GetAssemblyReflector();
-        ArrayList members = reflector.QueryAssemblyBrowseInfo(Handle(typeof(BuildFixtures.Gauge)));
+        ArrayList members = reflector.QueryAssemblyBrowseInfo(Handle(typeof(Vee2NetFixtures.Gauge)));
         Assert.Null(reflector.QueryAssemblyBrowseInfo(IntPtr.Zero));
         ManagedBrowseInfo ctor = Browse(members, ".ctor", MemberKind.Ctor);
         ManagedBrowseInfo set = Browse(members, "Set", MemberKind.Method);
@@ -286,7 +286,7 @@ public class BuildJobsTests
         Assert.Equal(MemberKind.Get, Browse(members, "Label", MemberKind.Get).MemberKind);
         Assert.Null(Browse(members, "get_Level", MemberKind.Method));
 
-        Assert.Equal("CreateInstance(\"Vee2Net.Tests\", \"BuildFixtures.Gauge\" )", reflector.QueryMemberString(ctor.MemberInfo, ctor.MemberKind, true));
+        Assert.Equal("CreateInstance(\"Vee2Net.Tests\", \"Vee2NetFixtures.Gauge\" )", reflector.QueryMemberString(ctor.MemberInfo, ctor.MemberKind, true));
         Assert.Equal("Int32 Set(System.Boolean on, ByRef Int32 level, ByRef Text label)", reflector.QueryMemberString(set.MemberInfo, set.MemberKind, true));
         Assert.Equal("Set(on, ByRef level, ByRef label);", reflector.QueryMemberString(set.MemberInfo, set.MemberKind, false));
         Assert.Equal("Level As Int32", reflector.QueryMemberString(level.MemberInfo, level.MemberKind, true));
@@ -297,7 +297,7 @@ public class BuildJobsTests
         Assert.Equal("System.EventHandler", reflector.QueryMemberType(changed.MemberInfo));
         Assert.Equal("System.Double", reflector.QueryMemberType(scale.MemberInfo));
 
-        ArrayList enumMembers = reflector.QueryAssemblyBrowseInfo(Handle(typeof(BuildFixtures.Shade)));
+        ArrayList enumMembers = reflector.QueryAssemblyBrowseInfo(Handle(typeof(Vee2NetFixtures.Shade)));
         ManagedBrowseInfo green = Browse(enumMembers, "Green", MemberKind.Enum);
         Assert.Equal("Green = 5", reflector.QueryMemberString(green.MemberInfo, green.MemberKind, true));
 
@@ -308,13 +308,13 @@ public class BuildJobsTests
         Assert.Equal(0, Marshal.ReadByte(hasReturn));
         Marshal.FreeHGlobal(hasReturn);
 
-        Assert.Equal("System.Int32", reflector.GetMemberTypeName("Vee2Net.Tests", "BuildFixtures.Gauge", "twice", true, true));
-        Assert.Equal("System.Double", reflector.GetMemberTypeName("Vee2Net.Tests", "BuildFixtures.Gauge", "Scale", false, false));
-        Assert.Null(reflector.GetMemberTypeName("Vee2Net.Tests", "BuildFixtures.Gauge", "Scale", false, true));
-        Assert.Equal(new[] { "mscorlib,System.Object", "mscorlib,System.EventArgs" }, reflector.GetEventParameters("Vee2Net.Tests", "BuildFixtures.Gauge", "Changed").Cast<string>());
-        Assert.Equal(typeof(BuildFixtures.Gauge).AssemblyQualifiedName, reflector.GetTypeNameFromTypeIntPtr(Handle(typeof(BuildFixtures.Gauge))));
+        Assert.Equal("System.Int32", reflector.GetMemberTypeName("Vee2Net.Tests", "Vee2NetFixtures.Gauge", "twice", true, true));
+        Assert.Equal("System.Double", reflector.GetMemberTypeName("Vee2Net.Tests", "Vee2NetFixtures.Gauge", "Scale", false, false));
+        Assert.Null(reflector.GetMemberTypeName("Vee2Net.Tests", "Vee2NetFixtures.Gauge", "Scale", false, true));
+        Assert.Equal(new[] { "mscorlib,System.Object", "mscorlib,System.EventArgs" }, reflector.GetEventParameters("Vee2Net.Tests", "Vee2NetFixtures.Gauge", "Changed").Cast<string>());
+        Assert.Equal(typeof(Vee2NetFixtures.Gauge).AssemblyQualifiedName, reflector.GetTypeNameFromTypeIntPtr(Handle(typeof(Vee2NetFixtures.Gauge))));
         Assert.Null(reflector.GetTypeNameFromTypeIntPtr(IntPtr.Zero));
-        Assert.Equal(typeof(BuildFixtures.Gauge).AssemblyQualifiedName, reflector.GetAssemblyQualifiedTypeName("buildfixtures.GAUGE", typeof(BuildFixtures.Gauge).Assembly.FullName));
+        Assert.Equal(typeof(Vee2NetFixtures.Gauge).AssemblyQualifiedName, reflector.GetAssemblyQualifiedTypeName("vee2netfixtures.GAUGE", typeof(Vee2NetFixtures.Gauge).Assembly.FullName));
         Assert.True(reflector.IsDataTypeSupportedByVEE(typeof(float)));
         Assert.False(reflector.IsDataTypeSupportedByVEE(typeof(decimal)));
         Assert.True(reflector.IsDataTypeOrElementTypeSupportedByVEE(typeof(string[])));
@@ -326,7 +326,7 @@ public class BuildJobsTests
     public void WatchWindowReadsAndSetsPropertiesAndFields()
     {
         AssemblyReflector reflector = NewVee2Net().GetAssemblyReflector();
-        BuildFixtures.Gauge gauge = new BuildFixtures.Gauge(3);
+        Vee2NetFixtures.Gauge gauge = new Vee2NetFixtures.Gauge(3);
         IntPtr unk = Unk(gauge);
         ArrayList items = reflector.GetDotNetObjectPropertiesFromNativeInterface(unk);
         WatchWindowItemInfo root = (WatchWindowItemInfo)items[0];
@@ -340,23 +340,23 @@ public class BuildJobsTests
         WatchWindowItemInfo scale = items.Cast<WatchWindowItemInfo>().Single(i => i.NodeName == "Scale");
         Assert.True(scale.IsField);
         Assert.Equal("System.Double", scale.NodeType);
-        Assert.Single(reflector.GetDotNetObjectPropertiesFromNativeInterface(Unk(BuildFixtures.Shade.Red)));
+        Assert.Single(reflector.GetDotNetObjectPropertiesFromNativeInterface(Unk(Vee2NetFixtures.Shade.Red)));
 
         Assert.Equal(1, reflector.SetValueToDotNetObject(unk, "Level", "9"));
         Assert.Equal(9, gauge.Level);
         Assert.Equal(5, reflector.SetValueToDotNetObject(unk, "Color", "Green"));
-        Assert.Equal(BuildFixtures.Shade.Green, gauge.Color);
+        Assert.Equal(Vee2NetFixtures.Shade.Green, gauge.Color);
         Assert.Equal(4, reflector.SetValueToDotNetObject(unk, "Scale", "2.25"));
         Assert.Equal(-1, reflector.SetValueToDotNetObject(unk, "Nothing", "1"));
-        object shade = BuildFixtures.Shade.Red;
+        object shade = Vee2NetFixtures.Shade.Red;
         Assert.Equal(5, reflector.SetValueToDotNetObject(Unk(shade), null, "Green"));
-        Assert.Equal(BuildFixtures.Shade.Green, shade);
+        Assert.Equal(Vee2NetFixtures.Shade.Green, shade);
 
         Assert.Equal("9", reflector.GetValueFromDotNetObject(unk, "Level", "."));
         Assert.Equal("2.25", reflector.GetValueFromDotNetObject(unk, "Scale", "."));
         Assert.Equal(gauge.ToString(), reflector.GetValueFromDotNetObject(unk, "", "."));
         Assert.Null(reflector.GetValueFromDotNetObject(unk, "Nothing", "."));
-        Assert.Equal("", reflector.GetValueFromDotNetObject(Unk(new BuildFixtures.Dial()), "Partner", "."));
+        Assert.Equal("", reflector.GetValueFromDotNetObject(Unk(new Vee2NetFixtures.Dial()), "Partner", "."));
 
         Assert.Equal(new[] { "Red", "Green" }, reflector.GetEnumNames(Unk(shade), null));
         Assert.Equal(new[] { "Red", "Green" }, reflector.GetEnumNames(unk, "Color"));
